@@ -1,6 +1,5 @@
 using System.Diagnostics.Eventing.Reader;
 using RainCleaner.Core.History;
-using RainCleaner.Core.System;
 
 namespace RainCleaner.Core.Doctor;
 
@@ -44,7 +43,7 @@ public abstract class EventLogSource : ITimelineSource
             // A null count is treated like zero: no records to read, and the result is marked as
             // not covering the window.
             if (count is null or 0)
-                return new SourceResult(Id, gathered, Window: false, "the log is empty or was cleared");
+                return new SourceResult(Id, gathered, HasData: false, "the log is empty or was cleared");
 
             // Read before the filtered query so the coverage note reflects the log's own start,
             // not the first matching event.
@@ -125,7 +124,7 @@ public sealed class AppCrashSource : EventLogSource
         var hang = record.Id == 1002;
         return new TimelineEvent(
             record.TimeCreated is { } when ? new DateTimeOffset(when) : DateTimeOffset.MinValue,
-            TimelineCategory.ApplicationCrash,
+            TimelineCategory.AppCrash,
             application,
             $"{(hang ? "stopped responding" : "closed unexpectedly")}{(Prop(record, 1) is { Length: > 0 } version ? " · version " + version : "")}",
             record.ProviderName,
@@ -188,6 +187,6 @@ public sealed class HistorySource : ITimelineSource
             .ToList();
 
         // The history is taken to cover the whole window, so no coverage note is given.
-        return new SourceResult(Id, events, Window: true, null);
+        return new SourceResult(Id, events, HasData: true, null);
     }
 }

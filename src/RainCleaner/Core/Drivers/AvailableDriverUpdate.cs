@@ -1,6 +1,5 @@
 using System.Management;
 using RainCleaner.Core.History;
-using RainCleaner.Core.Interop;
 
 namespace RainCleaner.Core.Drivers;
 

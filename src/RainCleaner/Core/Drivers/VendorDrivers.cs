@@ -195,8 +195,8 @@ public sealed class VendorDrivers
         ActionHistory.Note(HistoryKind.SoftwareInstall,
             $"Vendor driver tool installed through winget: {wingetId}",
             ok: code == 0, Reversibility.Yes,
-            undone: "Programs screen → uninstall it like any other program.",
-            detail: code == 0 ? null : [$"winget exit code {code}"]);
+            revertHint: "Programs screen → uninstall it like any other program.",
+            details: code == 0 ? null : [$"winget exit code {code}"]);
         return (code == 0, code == 0 ? "ok" : output.Trim());
     }
 

@@ -1,5 +1,3 @@
-using RainCleaner.Core.Uninstall;
-
 namespace RainCleaner.Core.Knowledge;
 
 /// <summary>

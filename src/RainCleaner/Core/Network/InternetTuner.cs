@@ -318,10 +318,10 @@ public sealed class InternetTuner
         var entry = new HistoryEntry
         {
             Kind = kind, Origin = ActionHistory.Origin, Summary = summary,
-            Reversible = isRevert ? Reversibility.Reverted : Reversibility.Reversible,
+            Reversible = isRevert ? Reversibility.No : Reversibility.Yes,
             RevertHint = isRevert ? null : "Internet screen → Put back. The previous value is kept in network-state.json.",
             Before = { [setting] = before }, After = { [setting] = ok ? after : before },
-            Outcome = ok ? HistoryOutcome.Done : HistoryOutcome.Failed,
+            Outcome = ok ? HistoryOutcome.Ok : HistoryOutcome.Failed,
         };
         if (adapter is not null) entry.Before["adapter"] = adapter;
         if (ok && !isRevert) entry.Undo["action"] = action;
