@@ -7,7 +7,6 @@ using BridaZo.App.Tools;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Windows.Threading;
 
 namespace BridaZo.App;
 

@@ -1,5 +1,4 @@
 using System.Security.Principal;
-using BridaZo.App.Native;
 
 namespace BridaZo.App.Tools;
 
