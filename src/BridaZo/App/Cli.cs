@@ -106,7 +106,7 @@ internal static class Cli
             }
             // JSON written to a file is indented; JSON written to standard output stays on one
             // line for piping.
-            string Js(object o) => Export.Json(o, indented: json is not null);
+            string Js(object o) => Export.Json(o, forFile: json is not null);
             switch (command)
             {
                 case "version" or "--version":
@@ -232,7 +232,7 @@ internal static class Cli
                         // The report is written as one JSON line on standard output for the
                         // process that started this worker to read back.
                         UpdatePolicy.SearchInProcess(report);
-                        stdout.Write(Export.Json(report, indented: false));
+                        stdout.Write(Export.Json(report, forFile: false));
                         return 0;
                     }
                 case "install-cli":

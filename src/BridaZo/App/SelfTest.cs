@@ -292,7 +292,7 @@ internal static class SelfTest
         var r4 = BridaZo.App.Tools.Safeguard.Evaluate(0, new[] { "GE26H1" },
             (k, n) => n switch { "GStatus" => (object)0, _ => null });
         T("Safeguard: new GE targets are found without hard-coding, and the report says the data may be stale",
-            r4.Targets[0].Target.Contains("26H1") && BridaZo.App.Tools.Safeguard.StaleNote.Contains("out of date"));
+            r4.Targets[0].Target.Contains("26H1") && BridaZo.App.Tools.Safeguard.Stale.Contains("out of date"));
 
         // Rollback inspector: third-party drivers only, facts not invented
         var live = new List<BridaZo.App.Tools.PnpDriver> {

@@ -25,7 +25,7 @@ public static class DriverUpdater
 
         // The two things that make "undo" possible. If neither can be made, nothing is installed.
         status("Creating a restore point…"); overall(0.02);
-        var (rp, why) = await Task.Run(() => RestorePoint.Ensure("Before BridaZo update"), ct);
+        var (rp, why) = await Task.Run(() => Tools.RestorePoint.Ensure("Before BridaZo update"), ct);
         if (!rp)
         {
             status("Turning on System Protection for the system drive…");
@@ -34,7 +34,7 @@ public static class DriverUpdater
             if (await Task.Run(EnableSystemProtection, ct))
             {
                 HistoryLog.Add("System Protection", "Turned on for the system drive so a restore point could be made before updating drivers.");
-                (rp, why) = await Task.Run(() => RestorePoint.Ensure("Before BridaZo update"), ct);
+                (rp, why) = await Task.Run(() => Tools.RestorePoint.Ensure("Before BridaZo update"), ct);
             }
         }
 

@@ -62,7 +62,7 @@ public static class OemInstaller
 
             status("Creating a restore point…");
             var rp = await Task.Run(() => RestorePoint.Ensure("Before BridaZo manufacturer pack"), ct);
-            if (!rp.ok) return (false, "No restore point is available, so nothing was installed. " + rp.detail + " Turn on System Protection for your system drive (Control Panel → System → System Protection) and try again.");
+            if (!rp.Available) return (false, "No restore point is available, so nothing was installed. " + rp.Message + " Turn on System Protection for your system drive (Control Panel → System → System Protection) and try again.");
 
             status("Saving a copy of the current drivers…");
             var backupDir = Path.Combine(dir, "backup");
@@ -171,7 +171,7 @@ public static class OemInstaller
             try { Directory.Delete(extracted, true); File.Delete(file); } catch { }
             // Also treated as success: 259 and 3010. A 3010 adds a restart request to the message.
             return code2 is (0 or 259 or 3010)
-                ? (true, $"The driver package was added and Windows installed it where it is the best match — Windows decides per device, so some devices may keep their current driver." + (code2 == 3010 ? " Restart the PC to finish." : "") + " " + rp.detail + " A copy of the old drivers was saved first.")
+                ? (true, $"The driver package was added and Windows installed it where it is the best match — Windows decides per device, so some devices may keep their current driver." + (code2 == 3010 ? " Restart the PC to finish." : "") + " " + rp.Message + " A copy of the old drivers was saved first.")
                 : (false, $"Windows reported an error while installing (code {code2}). Your restore point is ready if you need it.");
         }
         catch (OperationCanceledException) { return (false, started ? "Cancelled after the installation had started, so some driver changes may already have been applied." : "Cancelled. Nothing was installed."); }

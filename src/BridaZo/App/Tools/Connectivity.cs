@@ -61,7 +61,7 @@ public static class Connectivity
         else facts.Add("Driver: Windows lists none for this device");
         if (d.ProblemCode != 0)
         {
-            var (meaning, _) = Pnp.Explain(d.ProblemCode);
+            var meaning = Pnp.Explain(d.ProblemCode).Text;
             facts.Add("Windows reports: " + meaning);
         }
         return facts;

@@ -156,7 +156,7 @@ public static class Export
 {
     private static JsonSerializerOptions Opt(bool file) => new()
     {
-        WriteIndented = true,
+        WriteIndented = file,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         Converters = { new JsonStringEnumConverter() },
         // A saved report keeps characters such as '+' and non-Latin text as written, not escaped.
