@@ -19,7 +19,7 @@ public sealed record LoyaltyOffer(bool Eligible, int Percent, string Tier, strin
 /// </summary>
 public sealed class DriverLicense
 {
-    private const string Endpoint = "https://license-server.example/v1";
+    internal const string Endpoint = "https://license-server.example/v1";
 
     // Public to anyone who has the programme; it can only VERIFY, never sign, so that is safe.
     private const string PublicKeyPem =
