@@ -80,7 +80,7 @@ internal static class Cli
     public static int Run(string[] args)
     {
         // WinExe has no console. Attach to the caller's so redirection to a file or a pipe works from cmd and PowerShell.
-        AttachConsole(unchecked((int)0xFFFFFFFF));
+        if (OperatingSystem.IsWindows()) AttachConsole(unchecked((int)0xFFFFFFFF));
         // AutoFlush keeps output in order with stderr and complete if the process ends early; a
         // stream that cannot be opened becomes TextWriter.Null, so writes never throw.
         var stdout = OpenConsole(Console.OpenStandardOutput());
@@ -279,6 +279,18 @@ internal static class Cli
                         catch (Exception ex) { try { File.Delete(tmpLauncher); File.Delete(tmpConfig); } catch { } stderr.WriteLine("Could not write " + launcher + ": " + ex.Message + " (is the folder writable?)"); return 1; }
                         stdout.WriteLine("Wrote " + launcher + " and BridaZo.com.cfg. From cmd or PowerShell, run BridaZo.com <command> (or just BridaZo <command>: in cmd a .com file is found before a .exe, so the bare name now goes through the launcher). The exit code is returned. Delete BridaZo.com and BridaZo.com.cfg to remove it.");
                         return 0;
+                    }
+                case "explain":
+                    {
+                        var items = Explainer.ForThisPc();
+                        if (Pnp.WmiFailed) { stderr.WriteLine("Windows did not answer the device query (WMI). Restart the PC and try again."); return 1; }
+                        return Emit(Js(items), json, stdout);
+                    }
+                case "rollback-inspector":
+                    {
+                        var report = RollbackInspector.Read();
+                        if (Pnp.WmiFailed) { stderr.WriteLine("Windows did not answer the driver query (WMI). Restart the PC and try again."); return 1; }
+                        return Emit(Js(report), json, stdout);
                     }
                 case "safeguard-hold":
                     return Emit(Js(Safeguard.Read()), json, stdout);

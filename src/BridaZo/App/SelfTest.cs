@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using BridaZo.App.Ai;
 using BridaZo.App.Tools;
 
 namespace BridaZo.App;
@@ -346,7 +347,7 @@ internal static class SelfTest
             BridaZo.App.Tools.Arch.InfApplicable(InfB(", NTamd64"), "arm64") == Tri.No);
         T("Arch: ARM64 Windows + an INF decorated NTarm64 = applicable",
             BridaZo.App.Tools.Arch.InfApplicable(InfB(", NTarm64"), "arm64") == Tri.Yes
-            && BridaZo.App.Tools.Arch.InfApplicable(InfB(""), "arm64") == Tri.Yes);
+            && BridaZo.App.Tools.Arch.InfApplicable(InfB(", NTamd64, NTarm64"), "arm64") == Tri.Yes);
         T("Arch: x64 Windows + an INF only for NTarm64 = not applicable; x86 + NTamd64 = not applicable",
             BridaZo.App.Tools.Arch.InfApplicable(InfB(", NTarm64"), "x64") == Tri.No
             && BridaZo.App.Tools.Arch.InfApplicable(InfB(", NTamd64"), "x86") == Tri.No);
