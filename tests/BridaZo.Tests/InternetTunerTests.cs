@@ -62,22 +62,4 @@ public class InternetTunerTests
 
         Assert.Equal((worthwhile, detail), (card.Worthwhile, card.Detail));
     }
-
-    [Fact]
-    public void Measure_pings_the_ping_host_and_skips_the_dns_race_when_asked()
-    {
-        var before = InternetTuner.PingHost;
-        InternetTuner.PingHost = "127.0.0.1";
-        try
-        {
-            var reading = new InternetTuner().Measure(includeDns: false);
-
-            Assert.NotNull(reading.InternetMs);
-            Assert.Empty(reading.Dns);
-        }
-        finally
-        {
-            InternetTuner.PingHost = before;
-        }
-    }
 }

@@ -22,4 +22,13 @@ internal static class MachineFolder
             throw new DirectoryNotFoundException($"The machine folder '{root}' named by {Variable} does not exist.");
         return Path.Combine(root, fileName);
     }
+
+    /// <summary>
+    /// A path of the sample PC under <c>C:\Windows\</c> (as WMI reports driver files) as the path of
+    /// that file in the machine folder's <c>Windows</c> folder on this machine; any other value as it is.
+    /// </summary>
+    public static object? MapPath(object? value) =>
+        value is string s && s.Length > 11 && s.StartsWith(@"C:\Windows\", StringComparison.OrdinalIgnoreCase)
+            ? Path.Combine(File("Windows"), s[11..].Replace('\\', '/'))
+            : value;
 }

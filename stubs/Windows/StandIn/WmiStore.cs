@@ -58,7 +58,7 @@ internal static class WmiStore
                     foreach (var instance in cls.Value.EnumerateArray())
                     {
                         var row = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
-                        foreach (var p in instance.EnumerateObject()) row[p.Name] = JsonValues.ToClr(p.Value);
+                        foreach (var p in instance.EnumerateObject()) row[p.Name] = MachineFolder.MapPath(JsonValues.ToClr(p.Value));
                         if (!query.Where(name => row.GetValueOrDefault(name))) continue;
                         var selected = query.Properties is null
                             ? row

@@ -19,9 +19,6 @@ public sealed class InternetTuner
     private static string StatePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RainCleaner", "network-state.json");
 
-    /// <summary>The public host the internet round trip is measured against.</summary>
-    public static string PingHost { get; set; } = "1.1.1.1";
-
     /// <summary>Measure the connection. Pings and a DNS race, each bounded.</summary>
     public NetworkReading Measure(bool includeDns = true)
     {
@@ -29,7 +26,7 @@ public sealed class InternetTuner
         // skipped.
         var (adapter, gateway, dns, linkSpeed) = ActiveAdapter();
         var gatewayMs = gateway is null ? null : PingMedian(gateway, 4);
-        var (internetMs, jitter) = PingWithJitter(PingHost, 5);
+        var (internetMs, jitter) = PingWithJitter("1.1.1.1", 5);
 
         var candidates = DnsProbe.Known.ToList();
         // The configured resolver joins the race as "current" only when it is not one of the known
