@@ -18,6 +18,9 @@ internal sealed class StandInMachine
             Directory.CreateDirectory(dir.Replace(source, Folder));
         foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             File.Copy(file, file.Replace(source, Folder));
+        // .NET on Linux gives an empty LocalApplicationData (and the program then writes beside
+        // itself) unless the folder exists.
+        Directory.CreateDirectory(Path.Combine(Folder, "home", ".local", "share"));
     }
 
     /// <summary>WINDOWS_STANDIN, SystemRoot and PATH for this machine, and a home of its own for the program's files.</summary>
@@ -27,6 +30,7 @@ internal sealed class StandInMachine
         ["SystemRoot"] = Path.Combine(Folder, "Windows"),
         ["PATH"] = Path.Combine(Repo, "stubs", "bin") + ":" + System.Environment.GetEnvironmentVariable("PATH"),
         ["HOME"] = Path.Combine(Folder, "home"),
+        ["XDG_DATA_HOME"] = Path.Combine(Folder, "home", ".local", "share"),
     };
 
     /// <summary>Runs the built program on this machine with <paramref name="args"/>.</summary>
