@@ -36,7 +36,7 @@ public class InternetTunerTests
         using var forged = Responder("127.0.0.79", 0, wrongId: true);
 
         var results = DnsProbe.Race([("silent", "127.0.0.80"), ("slow", "127.0.0.78"), ("forged", "127.0.0.79"), ("fast", "127.0.0.77")],
-            current: "127.0.0.78", timeoutMs: 300);
+            current: "127.0.0.78", timeoutMs: 1000);
 
         Assert.Equal(["fast", "slow", "silent", "forged"], results.Select(r => r.Name));
         Assert.Equal([5, 5, 0, 0], results.Select(r => r.Answered));

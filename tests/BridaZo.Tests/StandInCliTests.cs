@@ -199,7 +199,7 @@ public class StandInCliTests : IDisposable
         Assert.Equal("ASUS — X15SA", fw.GetProperty("oemPage").GetString());
     }
 
-    [Fact(Skip = "StoreCleanup.Find joins \"System32\\DriverStore\\FileRepository\" in one string (StoreCleanup.cs:31), so off Windows it finds no store")]
+    [Fact]
     public void Old_drivers_offers_the_older_nvidia_copy_no_device_uses()
     {
         var old = Assert.Single(Json(Machine(), "old-drivers").EnumerateArray());

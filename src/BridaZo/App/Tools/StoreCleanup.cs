@@ -28,7 +28,7 @@ public static class StoreCleanup
         // Index the store: the published name lives in a folder called "x.inf_<architecture>_<hash>",
         // the original name is inside the file. Match the two by content.
         progress(0.12, "Indexing the Windows driver store…");
-        var driverStore = Path.Combine(Win, @"System32\DriverStore\FileRepository");
+        var driverStore = Path.Combine(Win, "System32", "DriverStore", "FileRepository");
         var folders = Directory.Exists(driverStore) ? Directory.GetDirectories(driverStore) : Array.Empty<string>();
         // Maps content hash to store folder. When identical files sit in two folders, the last
         // folder seen wins; unreadable files are skipped.

@@ -13,7 +13,7 @@ public sealed class BrowserCacheScanner : IScanner
     // Opera is the one that is not a plain Chromium profile layout: its cache sits
     // directly under the install folder, with no User Data and no named profiles,
     // so it cannot go through the shared Chromium discovery code.
-    private const string OperaCache = @"Opera Software\Opera Stable\Cache";
+    private static readonly string OperaCache = Path.Combine("Opera Software", "Opera Stable", "Cache");
 
     /// <inheritdoc />
     public string Name => "browser-cache";
@@ -113,7 +113,7 @@ public sealed class BrowserCacheScanner : IScanner
     private static void AddFirefox(string roamingAppData, string localAppData, ScanContext context,
         List<ScanTarget> targets, ref long bytes, List<string> running)
     {
-        string profiles = Path.Combine(localAppData, @"Mozilla\Firefox\Profiles");
+        string profiles = Path.Combine(localAppData, "Mozilla", "Firefox", "Profiles");
         // Without a profiles folder, Firefox adds nothing and its process is never checked.
         if (!Directory.Exists(profiles))
         {
