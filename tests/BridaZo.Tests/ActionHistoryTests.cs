@@ -2,7 +2,7 @@ using RainCleaner.Core.History;
 
 namespace BridaZo.Tests;
 
-[Collection("TMPDIR")]
+[Collection("StandIn")]
 public class ActionHistoryTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;

@@ -4,7 +4,7 @@ using RainCleaner.Core.History;
 
 namespace BridaZo.Tests;
 
-[Collection("TMPDIR")]
+[Collection("StandIn")]
 public class CauseTimelineTests : IDisposable
 {
     private static readonly DateTimeOffset T0 = new(2025, 3, 10, 12, 0, 0, TimeSpan.Zero);
@@ -23,6 +23,24 @@ public class CauseTimelineTests : IDisposable
     private static TimelineEvent Crash(string subject, DateTimeOffset when) => E(TimelineCategory.AppCrash, subject, when);
 
     private static TimelineEvent Action(DateTimeOffset when) => E(TimelineCategory.RainCleanerAction, "Clean", when, "cleaned");
+
+    [Fact]
+    public void The_event_log_sources_read_crashes_and_unexpected_shutdowns_from_windows()
+    {
+        new StandInMachine().Enter();
+        try
+        {
+            var report = new CauseTimeline([new AppCrashSource(), new UnexpectedShutdownSource()])
+                .Build(new DateTimeOffset(2026, 12, 1, 0, 0, 0, TimeSpan.Zero));
+
+            Assert.Equal([("game.exe", "closed unexpectedly · version 1.4.2.0"), ("Windows", "started again without a clean shutdown"),
+                          ("Windows", "the previous shutdown was unexpected"), ("photoeditor.exe", "stopped responding · version 3.2.0.0")],
+                report.Events.Select(e => (e.Subject, e.Detail)));
+            Assert.Equal([2, 1, 1], report.Groups.Select(g => g.Count).OrderDescending());
+            Assert.Empty(report.Missing);
+        }
+        finally { StandInMachine.Leave(); }
+    }
 
     [Fact]
     public void Build_reads_every_source_and_names_the_action_before_a_crash()

@@ -4,6 +4,7 @@ using RainCleaner.Core.Network;
 
 namespace BridaZo.Tests;
 
+[Collection("StandIn")]
 public class InternetTunerTests
 {
     /// <summary>A DNS server on port 53 of a loopback address that echoes each query after a delay, its id spoilt when asked.</summary>
@@ -61,5 +62,28 @@ public class InternetTunerTests
         var card = new InternetTuner().Advice(reading).Single(t => t.Id == "net.tweak.dns");
 
         Assert.Equal((worthwhile, detail), (card.Worthwhile, card.Detail));
+    }
+
+    [Fact]
+    public void Throttling_is_turned_off_in_the_registry_and_put_back_as_it_was()
+    {
+        var machine = new StandInMachine();
+        machine.Enter();
+        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RainCleaner", "network-state.json"));
+        try
+        {
+            var tuner = new InternetTuner();
+            string Index() => File.ReadAllLines(Path.Combine(machine.Folder, "registry.reg")).Single(l => l.StartsWith("\"NetworkThrottlingIndex\""));
+            var reading = new NetworkReading();
+
+            Assert.True(tuner.ApplyThrottle());
+            Assert.Equal("\"NetworkThrottlingIndex\"=dword:ffffffff", Index());
+            Assert.True(tuner.Advice(reading).Single(t => t.Id == "net.tweak.throttle").Applied);
+
+            Assert.True(tuner.RevertThrottle());
+            Assert.Equal("\"NetworkThrottlingIndex\"=dword:0000000a", Index());
+            Assert.False(tuner.RevertThrottle());
+        }
+        finally { StandInMachine.Leave(); }
     }
 }

@@ -2,7 +2,7 @@ using RainCleaner.Core.Licensing;
 
 namespace BridaZo.Tests;
 
-[Collection("TMPDIR")]
+[Collection("StandIn")]
 public class LicenseServiceTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;

@@ -5,7 +5,7 @@ using RainCleaner.Core.Scanning.Scanners;
 
 namespace BridaZo.Tests;
 
-[Collection("TMPDIR")]
+[Collection("StandIn")]
 public class ScanEngineTests
 {
     private static readonly MachineProfile Laptop = new(MachineKind.Laptop, 8L << 30);
@@ -59,6 +59,19 @@ public class ScanEngineTests
             Environment.SetEnvironmentVariable("TMPDIR", before);
             Directory.Delete(dir, true);
         }
+    }
+
+    [Theory]
+    [InlineData("", false)]
+    [InlineData(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired", true)]
+    [InlineData(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending", true)]
+    public void A_reboot_that_windows_keeps_pending_blocks_the_update_cache(string key, bool pending)
+    {
+        var machine = new StandInMachine();
+        if (key.Length > 0) File.AppendAllText(Path.Combine(machine.Folder, "registry.reg"), $"\r\n[HKEY_LOCAL_MACHINE\\{key}]\r\n\"x\"=dword:00000001\r\n");
+        machine.Enter();
+        try { Assert.Equal(pending, WindowsUpdateCacheScanner.PendingReboot()); }
+        finally { StandInMachine.Leave(); }
     }
 
     [Fact]

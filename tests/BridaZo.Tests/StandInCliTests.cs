@@ -7,7 +7,7 @@ namespace BridaZo.Tests;
 /// Each command run as a user runs it, on its own copy of the sample PC in stubs/machine, checking
 /// the answers that PC's data determines.
 /// </summary>
-[Collection("TMPDIR")]
+[Collection("StandIn")]
 public class StandInCliTests : IDisposable
 {
     private const string Nvidia = "NVIDIA GeForce RTX 4060 Laptop GPU";
