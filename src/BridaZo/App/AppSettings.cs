@@ -8,6 +8,14 @@ public sealed class AppSettings
 {
     public bool AutoScan { get; set; } = true;
 
+    /// <summary>The AI model Rain AI asks first (Settings' AI provider box, free text such as
+    /// "anthropic/claude-sonnet-4.6"); blank leaves the choice to Rain AI's built-in models.</summary>
+    public string AiModel { get; set; } = "";
+
+    /// <summary>The user's own AI key (Settings' AI provider and About's access key), kept on this PC
+    /// only; blank uses the key built into Rain AI.</summary>
+    public string AiKey { get; set; } = "";
+
     static string PathOf => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BridaZo", "settings.json");
 
     /// <summary>

@@ -70,7 +70,8 @@ public sealed class AiClient
     /// Sends a question with the scan <paramref name="context"/> and the user's
     /// <paramref name="language"/> (two-letter code), passes each piece of the answer to
     /// <paramref name="onPiece"/> as it arrives (possibly off the UI thread), and returns the whole
-    /// reply with the questions left today (-1 when the server sent no count). Failures throw an
+    /// reply with the questions left today (-1 when the server sent no count). The AI model and key
+    /// saved in <see cref="AppSettings"/> go with it. Failures throw an
     /// exception whose message can be shown to the user as it is.
     /// </summary>
     public async Task<(string Reply, int Remaining)> AskAsync(
@@ -84,15 +85,7 @@ public sealed class AiClient
         {
             using var req = new HttpRequestMessage(HttpMethod.Post, DriverLicense.Endpoint + "/driver/ai/ask")
             {
-                Content = JsonContent.Create(new
-                {
-                    key = license.Key,
-                    machineId = license.MachineId,
-                    product = "bridazo",
-                    question,
-                    context,
-                    language,
-                }),
+                Content = JsonContent.Create(AskBody(license, question, context, language, AppSettings.Load())),
             };
             using var res = await AskHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
             if (!res.IsSuccessStatusCode)
@@ -135,6 +128,28 @@ public sealed class AiClient
         {
             throw new InvalidOperationException("The connection to Rain AI was lost: " + ex.Message, ex);
         }
+    }
+
+    /// <summary>
+    /// The body of a question: the licence, the question, its context and language, and the AI
+    /// <c>model</c> and <c>apiKey</c> saved in <paramref name="settings"/> only when they are set.
+    /// The server still decides whether Rain AI may be used.
+    /// </summary>
+    internal static Dictionary<string, string> AskBody(
+        DriverLicenseState license, string question, string context, string language, AppSettings settings)
+    {
+        var body = new Dictionary<string, string>
+        {
+            ["key"] = license.Key,
+            ["machineId"] = license.MachineId,
+            ["product"] = "bridazo",
+            ["question"] = question,
+            ["context"] = context,
+            ["language"] = language,
+        };
+        if (!string.IsNullOrWhiteSpace(settings.AiModel)) body["model"] = settings.AiModel.Trim();
+        if (!string.IsNullOrWhiteSpace(settings.AiKey)) body["apiKey"] = settings.AiKey.Trim();
+        return body;
     }
 
     /// <summary>
