@@ -1,9 +1,43 @@
+using System.Globalization;
 using RainCleaner.Core.Hardware;
 
 namespace BridaZo.Tests;
 
+[Collection("StandIn")]
 public class HardwareInventoryTests
 {
+    [Fact]
+    public void Read_gives_the_sample_pcs_processor_memory_disk_and_battery()
+    {
+        var m = new StandInMachine();
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        m.Enter();
+        try
+        {
+            var parts = HardwareInventory.Read();
+            var rows = parts.Where(p => p.Group is "hw.group.cpu" or "hw.group.memory" or "hw.group.storage")
+                .Select(p => $"{p.Name}|{p.Detail}|{p.Reading}|{p.NoteKey}|{p.IsWarning}");
+
+            Assert.Equal([
+                "Intel(R) Core(TM) i7-13700H|14 cores · 20 threads · 2400 MHz · socket U3E1|||False",
+                "16.0 GB DDR5|Samsung M425R2GA3BB0-CQKOD · 4800 MHz · slot DIMM 0|||False",
+                "16.0 GB in total|1 of 2 slots used||hw.note.freeslot|False",
+                "SAMPLE NVMe SSD 1TB|953.9 GB · SSD · NVMe|38 °C||False",
+                "SAMPLE NVMe SSD 1TB|wear 3 % · 2,150 h powered on · read errors 0 · write errors 0||hw.note.reportedbydrive|False"], rows);
+            // 81,000 of 90,000 mWh is 90 % of the design capacity, worn 10 %: not yet a warning.
+            var battery = Assert.Single(parts, p => p.Group == "hw.group.battery");
+            Assert.Equal(("X15SA Battery", "90%", false), (battery.Name, battery.Reading, battery.IsWarning));
+            Assert.EndsWith(" · 142 charge cycles", battery.Detail);
+        }
+        finally
+        {
+            StandInMachine.Leave();
+            CultureInfo.CurrentCulture = culture;
+            Directory.Delete(m.Folder, true);
+        }
+    }
+
     [Theory]
     [InlineData(100, 10, true, "90% used", false)]
     [InlineData(1000, 80, true, "92% used", true)]

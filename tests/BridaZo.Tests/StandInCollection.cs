@@ -1,0 +1,4 @@
+namespace BridaZo.Tests;
+
+[CollectionDefinition("StandIn")]
+public class StandInCollection { }
