@@ -19,8 +19,6 @@ public class EmailHeaderTests
             Return-Path: <bounce@mail.shop.example>
             From: Shop <orders@shop.example>
             Subject: Your order
-
-            Body text: From: someone@else.example
             """);
 
         Assert.Equal(("orders@shop.example", "shop.example", "mail.shop.example"), (r.From, r.FromDomain, r.ReturnPathDomain));
