@@ -240,7 +240,7 @@ public class StandInCliTests : IDisposable
 
     private static string WriteTask(StandInMachine m, string command)
     {
-        var file = Path.Combine(m.Folder, "tasks", "BridaZo weekly check.xml");
+        var file = Path.Combine(m.Folder, "Windows", "System32", "Tasks", "BridaZo weekly check");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         File.WriteAllText(file, $"""<?xml version="1.0"?><Task xmlns="http://schemas.microsoft.com/windows/2004/02/mit/task"><Actions><Exec><Command>"{command}"</Command><Arguments>scheduled-scan</Arguments></Exec></Actions></Task>""");
         return file;

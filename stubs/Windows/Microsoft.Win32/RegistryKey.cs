@@ -62,6 +62,9 @@ public sealed class RegistryKey : IDisposable
         };
     }
 
+    /// <summary>The names of this key's values ("" for the default value).</summary>
+    public string[] GetValueNames() => RegFile.Load().ValueNames(FullPath);
+
     /// <summary>The names of the keys directly below this one.</summary>
     public string[] GetSubKeyNames() => RegFile.Load().SubKeyNames(FullPath);
 

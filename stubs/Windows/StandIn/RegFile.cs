@@ -58,6 +58,9 @@ internal sealed class RegFile
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
 
+    /// <summary>The names of the values of the key at <paramref name="path"/>, as first written.</summary>
+    public string[] ValueNames(string path) => Find(path)?.Values.Select(v => v.Name).ToArray() ?? [];
+
     /// <summary>The value <paramref name="name"/> of the key at <paramref name="path"/>, or null.</summary>
     public Value? Get(string path, string name) =>
         Find(path)?.Values.FirstOrDefault(v => string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase));
