@@ -78,7 +78,7 @@ public static class SecurityAudit
         return s;
     }
 
-    static string? NormalisePath(string? raw)
+    internal static string? NormalisePath(string? raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return null;
         var p = raw.Trim().Trim('"');

@@ -38,5 +38,19 @@ public static class InstalledPrograms
             .OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
+    /// <summary>
+    /// The installed program whose InstallLocation holds <paramref name="file"/>, or null; when
+    /// locations nest, the deepest one wins, so the program closest to the file is named.
+    /// </summary>
+    public static InstalledProgram? Owner(IEnumerable<InstalledProgram> programs, string file) =>
+        programs.Where(p => Holds(p.InstallLocation, file)).MaxBy(p => p.InstallLocation.Length);
+
+    /// <summary>Whether <paramref name="path"/> lies inside <paramref name="folder"/> (Windows or local separators, case ignored).</summary>
+    internal static bool Holds(string folder, string path)
+    {
+        var dir = folder.TrimEnd('\\', '/');
+        return dir.Length > 0 && path.Length > dir.Length + 1 && path.StartsWith(dir, StringComparison.OrdinalIgnoreCase) && path[dir.Length] is '\\' or '/';
+    }
+
     private static string Text(RegistryKey key, string name) => (key.GetValue(name) as string ?? "").Trim();
 }
