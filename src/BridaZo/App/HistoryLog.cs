@@ -25,6 +25,12 @@ public static class HistoryLog
         catch { /* history is best-effort */ }
     }
 
+    /// <summary>Empties the history (the History page's Clear). Best-effort, like adding.</summary>
+    public static void Clear()
+    {
+        try { File.Delete(PathOf); } catch { }
+    }
+
     public static List<HistoryItem> Read()
     {
         var list = new List<HistoryItem>();

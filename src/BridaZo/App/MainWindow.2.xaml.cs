@@ -369,6 +369,7 @@ public partial class MainWindow : Window
             case "Connectivity": BuildConnectivity(); break;
             case "Policy": BuildPolicy(); break;
             case "Cleanup": BuildCleanup(); break;
+            case "Ghosts": BuildGhosts(); break;
             // Any unrecognised tag falls back to the timeline view.
             default: BuildTimeline(); break;
         }

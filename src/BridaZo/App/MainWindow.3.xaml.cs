@@ -21,6 +21,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using RainCleaner.Core.Drivers;
+using BridaZo.App.Ai;
 using BridaZo.App.Engine;
 using BridaZo.App.Oem;
 
@@ -82,7 +83,7 @@ public partial class MainWindow : Window
         WatchRollback.IsEnabled = false;
         // The button is disabled for the whole await so a second click cannot start a second
         // rollback.
-        await RunGuarded(Status, () => Tools.Watchdog.RollBack(rec));
+        await RunGuarded(Status, () => Rollback_Click(sender, e));
         WatchRollback.IsEnabled = true;
     }
 
@@ -177,6 +178,10 @@ public partial class MainWindow : Window
                          + "© NorvaRo LTD · vendor.example";
         UpdateList.ItemsSource = _items;
         AutoScanBox.IsChecked = _settings.AutoScan;
+        AiModel.Text = _settings.AiModel;
+        AiKey.Password = _settings.AiKey;
+        // The key card on About is for administrators only.
+        AboutAiCard.Visibility = OemInstaller.IsAdministrator() ? Visibility.Visible : Visibility.Collapsed;
 
         ToolTiles.ItemsSource = new[]
         {
@@ -221,19 +226,20 @@ public partial class MainWindow : Window
     {
         // Checked RadioButtons in XAML can raise OnNav during InitializeComponent, before later
         // named panels exist.
-        if (HomePanel == null) return; // still wiring up the XAML tree
+        if (HomePage == null) return; // still wiring up the XAML tree
         ShowPage((sender as RadioButton)?.Tag as string ?? "Home");
     }
 
     private void ShowPage(string tag)
     {
-        HomePanel.Visibility = tag == "Home" ? Visibility.Visible : Visibility.Collapsed;
-        DevicesPanel.Visibility = tag == "Devices" ? Visibility.Visible : Visibility.Collapsed;
-        ToolsPanel.Visibility = tag == "Tools" ? Visibility.Visible : Visibility.Collapsed;
+        HomePage.Visibility = tag == "Home" ? Visibility.Visible : Visibility.Collapsed;
+        DevicesPage.Visibility = tag == "Devices" ? Visibility.Visible : Visibility.Collapsed;
+        ToolsPage.Visibility = tag == "Tools" ? Visibility.Visible : Visibility.Collapsed;
         BackupsPanel.Visibility = tag == "Backups" ? Visibility.Visible : Visibility.Collapsed;
-        HistoryPanel.Visibility = tag == "History" ? Visibility.Visible : Visibility.Collapsed;
-        SettingsPanel.Visibility = tag == "Settings" ? Visibility.Visible : Visibility.Collapsed;
+        HistoryPage.Visibility = tag == "History" ? Visibility.Visible : Visibility.Collapsed;
+        SettingsPage.Visibility = tag == "Settings" ? Visibility.Visible : Visibility.Collapsed;
         ProPanel.Visibility = tag == "Pro" ? Visibility.Visible : Visibility.Collapsed;
+        ShowMorePages(tag);
 
         // Problems shares the tool panel but has no Back button, since it is opened from the Home
         // tile and not from the Tools list.
@@ -243,7 +249,7 @@ public partial class MainWindow : Window
         if (isTool) { BuildTool(tag); ToolPanel.ScrollToTop(); }
 
         if (tag == "Backups") LoadBackups();
-        if (tag == "History") HistoryGrid.ItemsSource = HistoryLog.Read();
+        if (tag == "History") HistoryList.ItemsSource = HistoryLog.Read();
         // Opening Devices before any scan starts one, unless a scan is already running.
         if (tag == "Devices" && _all.Count == 0 && _mode != Mode.Scanning) _ = ScanAsync();
     }
@@ -255,7 +261,7 @@ public partial class MainWindow : Window
         // Tool pages and History sit under the Tools sidebar entry.
         var navTag = ToolTags.Contains(tag) || tag == "History" ? "Tools" : tag;
 
-        foreach (RadioButton rb in Nav.Children)
+        foreach (RadioButton rb in Nav.Children.OfType<RadioButton>())
         {
             if ((string)rb.Tag == navTag)
             {
@@ -266,9 +272,9 @@ public partial class MainWindow : Window
                 break;
             }
         }
-        // A tool page or History shares the Tools sidebar entry, so the OnNav event only opened
-        // the Tools list; this call puts the real page over it.
-        if (navTag != tag) ShowPage(tag);               // the page itself opens on top of the Tools entry
+        // Checking a sidebar entry from code raises no Click, so the page is shown here; a tool page
+        // or History opens on top of the Tools entry.
+        ShowPage(tag);
     }
 
     // Tool tile to its tool page.
@@ -286,7 +292,7 @@ public partial class MainWindow : Window
 
     /// <summary>The driver-hero ring: brush + sweep fraction (0-1). The sweep
     /// is drawn as arc geometry.</summary>
-    private void SetRing(double fraction, Brush brush)
+    private void SetRing(double fraction, Brush? brush = null)
     {
         fraction = Math.Clamp(fraction, 0, 1);
         if (brush != null) RingArc.Stroke = brush;
@@ -446,6 +452,7 @@ public partial class MainWindow : Window
             StatDrivers.Text = _all.Count.ToString();
             ShowProblems(result.Problems);
             DevicesSub.Text = $"{_all.Count} drivers on this PC. Select one to see what it is and why it has its status.";
+            AfterScan(result.Problems);
             ApplyFilter();
 
             HistoryLog.Add("Scan", $"{_all.Count} drivers, {result.Updates.Count} updates offered, " +

@@ -10,10 +10,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using BridaZo.App.About;
 using BridaZo.App.Ai;
 using BridaZo.App.Engine;
-using BridaZo.App.Licensing;
 using BridaZo.App.Tools;
 using RainCleaner.Core.Drivers;
 
@@ -37,6 +35,7 @@ public partial class MainWindow : Window
 
         _mode = Mode.Updating;
         _restartNeeded = false;
+        BackupPendingPill.Visibility = Visibility.Visible;
         MainButton.IsEnabled = false;
         MainButton.Content = "Updating…";
         SecondButton.Visibility = Visibility.Collapsed;
@@ -71,6 +70,7 @@ public partial class MainWindow : Window
         {
             MainButton.IsEnabled = true;
             HeroBar.Visibility = Visibility.Collapsed;
+            BackupPendingPill.Visibility = Visibility.Collapsed;
             // Fire-and-forget. The restore date refreshes after both success and failure, because
             // a restore point may have been made before the failure.
             _ = LoadRestoreStatAsync();
@@ -151,13 +151,13 @@ public partial class MainWindow : Window
 
     private void ApplyFilter()
     {
-        var f = Filter.Text.Trim();
-        // When the filter is blank the grid gets the same list object. A non-blank filter makes a
-        // fresh list matching name, vendor or category with case ignored.
-        DeviceGrid.ItemsSource = string.IsNullOrEmpty(f) ? _all
+        var f = DeviceSearchInput.Text.Trim();
+        // A non-blank filter keeps the rows matching name, vendor or category with case ignored;
+        // the vendor box and the Show tabs narrow the list further.
+        DeviceGrid.ItemsSource = (string.IsNullOrEmpty(f) ? _all
             : _all!.Where(r => r.Name.Contains(f, StringComparison.OrdinalIgnoreCase)
                 || r.Vendor.Contains(f, StringComparison.OrdinalIgnoreCase)
-                || r.Category.Contains(f, StringComparison.OrdinalIgnoreCase)).ToList();
+                || r.Category.Contains(f, StringComparison.OrdinalIgnoreCase)).ToList()).Where(ShownByFilters).ToList();
     }
 
     private void OnDeviceSelected(object sender, SelectionChangedEventArgs e)
@@ -193,22 +193,18 @@ public partial class MainWindow : Window
             });
         }
 
-        Detail.Children.Add(Field("Manufacturer", r.Vendor));
-        Detail.Children.Add(Field("Category", r.Category));
-        Detail.Children.Add(Field("Driver version", r.Version));
-        Detail.Children.Add(Field("Driver date", r.DateText + "  (" + r.AgeText + ")"));
-        Detail.Children.Add(Field("Signature", r.SignedText));
+        Detail.Children.Add(Pair("Manufacturer", r.Vendor));
+        Detail.Children.Add(Pair("Category", r.Category));
+        Detail.Children.Add(Pair("Driver version", r.Version));
+        Detail.Children.Add(Pair("Driver date", r.DateText + "  (" + r.AgeText + ")"));
+        Detail.Children.Add(Pair("Signature", r.SignedText));
         // An empty hardware ID shows a dash instead of a blank field.
-        Detail.Children.Add(Field("Hardware ID", string.IsNullOrEmpty(r.Source.DeviceId) ? "—" : r.Source.DeviceId));
-        Detail.Children.Add(Field("Why this status", r.Why + (r.DateNote.Length > 0 ? "\n" + r.DateNote : "")));
+        Detail.Children.Add(Pair("Hardware ID", string.IsNullOrEmpty(r.Source.DeviceId) ? "—" : r.Source.DeviceId));
+        Detail.Children.Add(Pair("Why this status", r.Why + (r.DateNote.Length > 0 ? "\n" + r.DateNote : "")));
 
         var ask = new Button { Content = "✦  Ask Rain AI about this device", Style = (Style)FindResource("GhostButton"),
             Margin = new Thickness(0, 18, 0, 0) };
-        ask.Click += async (_, _) =>
-        {
-            GoTo("Home");
-            await AskAsync("Tell me about my " + r.Name + " — what it is, what this driver is, and whether it needs anything.", "the device panel");
-        };
+        ask.Click += (_, _) => OpenAi("Tell me about my " + r.Name + " — what it is, what this driver is, and whether it needs anything.", r);
         Detail.Children.Add(ask);
     }
 
@@ -305,7 +301,7 @@ public partial class MainWindow : Window
         // entries in this order.
         for (int i = 0; i < 3; i++)
         {
-            var euros = Plans[i].Euros;
+            var euros = Plans[i].Price;
             var suffix = Plans[i].Plan == "monthly" ? " / month" : Plans[i].Plan == "yearly" ? " / year" : " once";
             // _offer must already be set, by LoadOfferAsync or the screenshot path, before prices
             // are shown.
@@ -530,7 +526,7 @@ public partial class MainWindow : Window
         Shot(Path.Combine(dir, "home-updates.png"));
 
         // Ask AI
-        AiDrawer.Visibility = Visibility.Visible;
+        GoTo("Ai");
         AiFab.Visibility = Visibility.Collapsed;
         AiSub.Text = "Your driver copilot · 37 of 40 questions left today";
         AddBubble(false, "Hi! I can explain any driver in plain words and tell you what is worth doing. I only suggest — nothing changes on your PC unless you click.");

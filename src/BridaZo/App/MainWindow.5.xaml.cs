@@ -11,7 +11,6 @@ using Microsoft.Win32;
 using RainCleaner.Core.Drivers;
 using BridaZo.App.Ai;
 using BridaZo.App.Engine;
-using BridaZo.App.Licensing;
 using BridaZo.App.Oem;
 using BridaZo.App.Tools;
 using MessageBox = System.Windows.MessageBox;
@@ -35,7 +34,7 @@ public partial class MainWindow : Window
         ("lifetime", 49.99)
     };
 
-    private static readonly string[] ToolTags = { "Cleanup", "Passport", "Security", "Connectivity", "Policy", "Timeline" };
+    private static readonly string[] ToolTags = { "Cleanup", "Passport", "Security", "Connectivity", "Policy", "Timeline", "Ghosts" };
 
     public sealed record ToolTile(string Tag, string Title, string Text);
 

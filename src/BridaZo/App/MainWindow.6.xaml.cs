@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using MediaBrush = System.Windows.Media.Brush;
+using BridaZo.App.Ai;
 using BridaZo.App.Tools;
 
 namespace BridaZo.App;

@@ -121,7 +121,7 @@ public partial class MainWindow : Window
 
     private void WeeklyCheckToggle_OnTurnOn(TextBlock state, TextBlock status)
     {
-        string text = ScheduledScan.TurnOn().Detail;
+        string text = ScheduledScan.TurnOn().message;
         status.Text = text;
         HistoryLog.Add("Weekly check", text);
         // The scheduler is re-queried rather than the state being assumed, because TurnOn may have
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
 
     private void WeeklyCheckToggle_OnTurnOff(TextBlock state, TextBlock status)
     {
-        string text = ScheduledScan.TurnOff().Detail;
+        string text = ScheduledScan.TurnOff().message;
         status.Text = text;
         HistoryLog.Add("Weekly check", text);
         RefreshWeeklyCheckState(state);
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
             status.Text = "Checking this PC…";
             // The alert is suppressed because the user started this check; the result is shown on
             // the window instead.
-            ScheduledScan.LastCheck rep = await Task.Run(() => ScheduledScan.Run(alertIfNew: false));
+            ScheduledScan.LastCheck rep = await Task.Run(() => ScheduledScan.Run(notify: false));
             // On the first run there is no earlier baseline, so alerts are not listed and the
             // recorded starting point is explained instead.
             last.Text = rep.FirstRun ? "The starting point was recorded. From now on only new things are reported." :

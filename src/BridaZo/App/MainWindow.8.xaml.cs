@@ -8,15 +8,19 @@ namespace BridaZo.App;
 
 public partial class MainWindow : Window
 {
-    enum Mode { Idle, Scanning, Results, UpToDate, Updating, Done }
+    enum Mode { Idle, Scanning, Results, UpToDate, Updating, Done, Closed }
 
-    async void Passport_Click(object sender, RoutedEventArgs e)
+    /// <summary>The rollback file: the Passport the Security page saves before driver work and restores from.</summary>
+    string folder => System.IO.Path.Combine(Passport.DefaultRoot, "BridaZo-Rollback");
+
+    async Task Passport_Click(object sender, RoutedEventArgs e)
     {
         // Passport and restore both read the scan folder, so they refuse to run until a scan has
         // created it.
         if (!System.IO.Directory.Exists(folder)) { MsgBox.Show(this, "Run a scan first.", Title); return; }
         var status = new TextBlock { Foreground = (Brush)FindResource("Green"), FontSize = 13,
             Margin = new Thickness(18, 0, 18, 14), Text = "Preparing your BridaZo bundle…" };
+        RollbackResult.Child = status;
         // The progress callback runs on a worker thread, so each status update is marshalled back
         // to the UI thread through the Dispatcher.
         var (ok, message, _) = await Task.Run(() => Passport.Create(folder, s => Dispatcher.Invoke(() => status.Text = s)));
@@ -45,11 +49,12 @@ public partial class MainWindow : Window
         MsgBox.Show(this, text, "BridaZo");
     }
 
-    async void Restore_Click(object sender, RoutedEventArgs e)
+    async Task Restore_Click(object sender, RoutedEventArgs e)
     {
-        if (!System.IO.Directory.Exists(folder)) { MsgBox.Show(this, "Run a scan first.", Title); return; }
+        if (!System.IO.Directory.Exists(folder)) { MsgBox.Show(this, "Save a rollback file first.", Title); return; }
         var status = new TextBlock { Foreground = (Brush)FindResource("Amber"), FontSize = 13,
             Margin = new Thickness(18, 0, 18, 14), Text = "Creating a restore point…" };
+        RollbackResult.Child = status;
         status.Text = "Creating a restore point…";
         // No driver is installed unless a restore point exists first; on failure the method
         // returns before Passport.Restore runs.
@@ -66,10 +71,10 @@ public partial class MainWindow : Window
     }
 
     // ----- Watchdog -----
-    private async void Rollback_Click(object? sender, RoutedEventArgs e)
+    private async Task Rollback_Click(object? sender, RoutedEventArgs e)
     {
         // Nothing to roll back when no recent update is being watched.
-        var rec = Watchdog.Current;
+        var rec = Watchdog.Load();
         if (rec == null) return;
         var (ok, msg) = await Task.Run(() => Watchdog.Rollback(rec));
         HistoryLog.Add(ok ? "Rollback" : "Rollback failed", msg);

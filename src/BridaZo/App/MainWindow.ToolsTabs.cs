@@ -42,23 +42,12 @@ public partial class MainWindow
             second = PickFolder(Loc.T("Choose the SECOND (newer) Passport folder"));
             if (second == null) return;
         }
-        // Old results are cleared before the guarded run and again inside it. The second clear
-        // drops anything added while the comparison was running.
+        // Old results are cleared before the guarded run, which adds the new ones.
         result.Children.Clear();
         await RunGuarded(status, async () =>
         {
-            var diff = await Task.Run(() => Compare.Run(first, second));
-            result.Children.Clear();
-            // The label is reformatted for display. A space is added after each "->" and any
-            // double space this creates is then collapsed.
-            result.Children.Add(T(diff.Label.Replace("->", "-> ").Replace("  ", " "), 13, bold: true));
-            result.Children.Add(T(diff.Text, 12, false, "SoftBrush", new Thickness(0, 4, 0, 8)));
-            var b = new WrapPanel();
-            // The label is added after the text in the saved file, so the file records which
-            // comparison it came from.
-            b.Children.Add(Btn("Save as text…", () => SaveText("Save the comparison", "bridazo-compare.txt", "Text (*.txt)|*.txt", diff.Text + "\n\n" + diff.Label, status)));
-            b.Children.Add(Btn("Save as JSON…", () => SaveText("Save the comparison", "bridazo-compare.json", "JSON (*.json)|*.json", Export.Json(diff, true), status)));
-            result.Children.Add(b);
+            // The older Passport is "first"; the newer side is the second folder or this PC now.
+            await RunPassportDiff(second, first, status, result);
         });
     }
 
@@ -68,7 +57,7 @@ public partial class MainWindow
         // result area is taken as the last StackPanel. If either one is missing, nothing runs.
         var status = ToolBody.Children.OfType<TextBlock>().FirstOrDefault(t => t.Text.Length == 0);
         var result = ToolBody.Children.OfType<StackPanel>().LastOrDefault();
-        if (status != null && result != null) RunAudit(status, result, save: true);
+        if (status != null && result != null) RunAudit(status, result, false);
     }
 
     // Update policy / BIOS / driver store cleanup
@@ -230,23 +219,7 @@ public partial class MainWindow
         result.Children.Clear();
         await RunGuarded(status, async () =>
         {
-            var refreshed = await Task.Run(() => UpdatePolicy.SearchNow(report));
-            result.Children.Clear();
-            // A null result means the update source could not be reached. It is reported as a
-            // connection problem, not as "no updates".
-            if (refreshed == null)
-            {
-                result.Children.Add(T("Windows could not reach the update source just now. Connect to the internet and try again; nothing on this PC was changed.", 12, false, "SoftBrush", new Thickness(0, 0, 0, 8)));
-                return;
-            }
-            // Refreshed.Count decides whether the offered list is empty before the Offered names
-            // are joined.
-            result.Children.Add(Pair("Checked " + refreshed.Checked + " against" + (refreshed.SourceDetail.Length > 0 ? " " + refreshed.SourceDetail : " the update source"),
-                refreshed.Count == 0 ? "No driver updates are offered right now." : string.Join(", ", refreshed.Offered.Select(o => o.Name + " — " + o.Driver))));
-            var b = new WrapPanel() { Margin = new Thickness(0, 8, 0, 0) };
-            b.Children.Add(Btn("Save as text…", () => SaveText("Save the update check", "bridazo-update-check.txt", "Text (*.txt)|*.txt", refreshed.ToText() + "\n\n" + refreshed.Label, status)));
-            b.Children.Add(Btn("Save as JSON…", () => SaveText("Save the update check", "bridazo-update-check.json", "JSON (*.json)|*.json", Export.Json(refreshed, true), status)));
-            result.Children.Add(b);
+            await RunUpdatePolicy(report, status, result);
         });
     }
 
@@ -266,8 +239,8 @@ public partial class MainWindow
         }
         var state = T("Checking…", 12, bold: true);
         col.Children.Add(state);
-        // The last result is read once when the card is built. Running a check now does not update
-        // it, so the user has to open the page again to see new findings.
+        // The last result is read when the card is built; running a check now writes the new one
+        // into the same line.
         var last = ScheduledScan.ReadLast();
         var lastText = T(last == null ? "No check has run yet."
             : last.FirstRun ? "Last check " + last.When + ": the starting point was recorded."
@@ -277,37 +250,11 @@ public partial class MainWindow
         col.Children.Add(lastText);
         // Refresh queries the real scheduled-task state after every action. This means the label
         // follows Windows, even when enabling or disabling failed.
-        void Refresh()
-        {
-            var on = ScheduledScan.IsEnabled();
-            state.Text = Loc.T(on ? "The weekly check is on." : "The weekly check is off.");
-            state.Foreground = Res(on ? "GreenBrush" : "MutedBrush");
-        }
+        void Refresh() => RefreshWeeklyCheckState(state);
         var row = new WrapPanel();
-        row.Children.Add(Btn("Turn on", () =>
-        {
-            try
-            {
-                ScheduledScan.Enable();
-                status.Text = Loc.T("The weekly check is on. The first one runs when you next sign in.");
-            }
-            catch (Exception e) { App.Log("enable failed: " + e); status.Text = ScheduledScan.WhyNot() ?? Loc.T("Could not turn the check on."); }
-            Refresh();
-        }, primary: true));
-        row.Children.Add(Btn("Turn off", () =>
-        {
-            try { ScheduledScan.Disable(); status.Text = Loc.T("The weekly check is off."); }
-            catch (Exception e) { App.Log("disable failed: " + e); status.Text = Loc.T("Could not turn the check off."); }
-            Refresh();
-        }));
-        row.Children.Add(Btn("Run a check now", () =>
-        {
-            status.Text = Loc.T("Starting a check…");
-            // RunNow returns false when the check cannot start. The usual reason is that it has
-            // not been turned on.
-            if (ScheduledScan.RunNow()) status.Text = Loc.T("A check is running now. Opening this page again shows what it found. If you do not have a Passport folder yet, save one by hand from System Passport instead.");
-            else status.Text = ScheduledScan.WhyNot() ?? Loc.T("Turn the check on first, then run it.");
-        }));
+        row.Children.Add(Btn("Turn on", () => WeeklyCheckToggle_OnTurnOn(state, status), primary: true));
+        row.Children.Add(Btn("Turn off", () => WeeklyCheckToggle_OnTurnOff(state, status)));
+        row.Children.Add(Btn("Run a check now", () => RunNow(lastText, status)));
         col.Children.Add(row);
         Refresh();
         return Card(col);

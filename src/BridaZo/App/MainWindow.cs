@@ -258,9 +258,10 @@ public partial class MainWindow : Window
         await RunGuarded(status, async () =>
         {
             var m = await System.Threading.Tasks.Task.Run(() =>
-                Passport.Create(folder, new Progress<string>(x => status.Text = x + "…")));
-            status.Text = "";
-            text = $"Passport saved: {m.Drivers.Count} drivers, hardware list, checked list and checksums in {folder}.\n\n" +
+                Passport.Create(folder, x => Dispatcher.Invoke(() => status.Text = x + "…")));
+            status.Text = m.Ok ? "" : m.Message;
+            if (!m.Ok) return;
+            text = $"Passport saved: {m.Manifest!.Drivers.Count} drivers, hardware list, checked list and checksums in {folder}.\n\n" +
                    $"Graphics and maker control panels do not usually ship inside Windows driver packages, so Passport does not try to pick an installer for you. The PassportFlow-README.txt in that folder explains where to find the control panel (nowhere online has 200 control panels ready to download).\n\n" +
                    $"Before a reinstall, copy that whole folder to a USB stick. After Windows is up, run Pro → Restore from Passport and point it at the folder.";
             done = true;
@@ -278,13 +279,14 @@ public partial class MainWindow : Window
         string text = "";
         await RunGuarded(status, async () =>
         {
-            var pr = new Progress<string>(x => status.Text = x + "…");
-            await System.Threading.Tasks.Task.Run(() => Passport.Create(drive, pr));
+            Action<string> pr = x => Dispatcher.Invoke(() => status.Text = x + "…");
+            var (ok, message, path) = await System.Threading.Tasks.Task.Run(() => RescueBundle.Create(drive, pr));
+            if (!ok) { status.Text = message; return; }
             // The only button is OK. Any other result, such as closing the dialog, returns before
             // the summary text is set, so no rebuild happens.
             if (MessageBox.Show(this, "Safely eject the USB stick when Windows says it is done, then move the stick between PCs.", "BridaZo", MessageBoxButton.OK, MessageBoxImage.Information) != MessageBoxResult.OK) return;
             status.Text = "";
-            text = "Rescue bundle ready on the USB stick: Passport, Eject-Safe.cmd and the Restore/Install batch files. Normal computers always get Windows Update; Driver Passport is a Pro extra and does not make maker control panels appear.";
+            text = $"Rescue bundle ready in {path}: the Passport, BridaZo.exe, Verify-Passport.ps1 and Restore-Drivers.cmd. Normal computers always get Windows Update; Driver Passport is a Pro extra and does not make maker control panels appear.";
         });
         // An empty text means the bundle step failed or the dialog was not acknowledged, so the
         // page and status are left unchanged.
@@ -316,10 +318,12 @@ public partial class MainWindow : Window
         if (MsgBox.Show(this, "Restore drivers from this Passport?\n\nA restore point is created first. Network and storage drivers go first; Windows skips what it does not need.", "BridaZo", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
         await RunGuarded(status, async () =>
         {
-            var r = await System.Threading.Tasks.Task.Run(() => Passport.Restore(folder, new Progress<string>(x => status.Text = x + "…")));
+            // No driver is installed unless a restore point exists first.
+            var (rp, rpMessage) = await System.Threading.Tasks.Task.Run(() => RestorePoint.Ensure("Before BridaZo passport restore"));
+            if (!rp) { status.Text = "No restore point is available, so nothing was installed. " + rpMessage; return; }
+            var r = await System.Threading.Tasks.Task.Run(() => Passport.Restore(folder, x => Dispatcher.Invoke(() => status.Text = x + "…")));
             status.Text = "";
-            var t = $"Restore finished. Installed {r.Installed}, skipped {r.Skipped}, failed {r.Failed}, device changes {r.DeviceChanges}. A restore point was made first.\n\nYou can remove a driver BridaZo added with Remove driver… or the priority button on each row in Backups.";
-            if (r.Log.Count > 0) t += "\n\n" + string.Join("\n", r.Log);
+            var t = $"Restore finished. {r.Message} A restore point was made first.\n\nIf a device misbehaves afterwards, the Data And Backup page can put the PC back to that restore point.";
             // The page is rebuilt inside the guarded body, so a restore that throws keeps its
             // error in the status text.
             BuildPassport();

@@ -11,8 +11,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using BridaZo.App.Engine;
 using Path = System.IO.Path;
-using BridaZo.App.Presentation;
-using DevicePassport = BridaZo.App.Presentation.DevicePassport;
+using BridaZo.App.Ai;
 using BridaZo.App.Tools;
 
 namespace BridaZo.App;
@@ -40,14 +39,14 @@ public partial class MainWindow : Window
 
 	private void OnAiToggle(object sender, RoutedEventArgs e)
 	{
-		if (AiDrawer.Visibility == Visibility.Visible) { AiDrawer.Visibility = Visibility.Collapsed; AiFab.Visibility = Visibility.Visible; }
+		if (AiPage.Visibility == Visibility.Visible) { AiPage.Visibility = Visibility.Collapsed; AiFab.Visibility = Visibility.Visible; }
 		else OpenAi(null, null);
 	}
 
 	private async void OpenAi(string? question, DeviceRow? focus)
 	{
 		_aiFocus = focus;
-		AiDrawer.Visibility = Visibility.Visible;
+		GoTo("Ai");
 		AiFab.Visibility = Visibility.Collapsed;
 		var license = _license.Load();
 		AiEntitlement entitlement;
@@ -118,9 +117,9 @@ public partial class MainWindow : Window
 
 	private void OnAiPaywall(object sender, RoutedEventArgs e)
 	{
-		AiDrawer.Visibility = Visibility.Collapsed;
+		AiPage.Visibility = Visibility.Collapsed;
 		AiFab.Visibility = Visibility.Visible;
-		NavPro.IsChecked = true; // send them to the Pro and Rain AI page
+		GoTo("Pro"); // send them to the Pro and Rain AI page
 	}
 
 	private void OnAiKey(object sender, KeyEventArgs e)
@@ -169,7 +168,7 @@ public partial class MainWindow : Window
 			Foreground = user ? Brushes.White : (Brush)FindResource("TextBrush"),
 			LineHeight = 20,
 		};
-		AiMessages.Children.Add(new Border
+		AiThread.Children.Add(new Border
 		{
 			Child = body,
 			Padding = new Thickness(13, 10, 13, 10),
@@ -178,7 +177,7 @@ public partial class MainWindow : Window
 			HorizontalAlignment = user ? System.Windows.HorizontalAlignment.Right : System.Windows.HorizontalAlignment.Left,
 			Background = user ? (Brush)FindResource("BlueBrush") : (Brush)FindResource("PanelHiBrush"),
 		});
-		AiScroll.ScrollToEnd();
+		ThreadScroller.ScrollToEnd();
 		return body;
 	}
 
@@ -205,7 +204,7 @@ public partial class MainWindow : Window
 					// to it.
 					if (first) { bubble.Text = ""; first = false; }
 					bubble.Text += piece;
-					AiScroll.ScrollToEnd();
+					ThreadScroller.ScrollToEnd();
 				});
 			});
 			// After streaming ends, the full reply is split into display text and action requests.
@@ -260,41 +259,15 @@ public partial class MainWindow : Window
 			Content = label,
 			Style = (Style)FindResource("PrimaryButton"),
 		};
-		button.Click += async (_, _) =>
-		{
-			button.IsEnabled = false;
-			try
-			{
-				if (action.Kind == "restore_point")
-				{
-					Status.Text = Loc.T("Creating a restore point…");
-					var r = await _restore.CreateRestorePointAsync("BridaZo — before driver work");
-					Status.Text = r.Ok ? Loc.T("Restore point created.") : (Loc.T("Could not create one: ") + r.Error);
-				}
-				else
-				{
-					// Opens the first search hit's vendor page when it has one, and otherwise the
-					// general Windows driver-installation guide.
-					Process.Start(new ProcessStartInfo(_updates.Search(action.Query) is { Count: > 0 } found && !string.IsNullOrEmpty(found[0].VendorPageUrl)
-						? found[0].VendorPageUrl!
-						: "https://learn.microsoft.com/windows-hardware/drivers/install/driver-installation")
-						{ UseShellExecute = true });
-				}
-			}
-			catch (Exception ex)
-			{
-				Status.Text = Loc.T("That did not work: ") + ex.Message;
-			}
-			finally { button.IsEnabled = true; }
-		};
+		button.Click += (_, _) => Ai_RunAction(action, button);
 		panel.Children.Add(button);
-		AiMessages.Children.Add(new Border
+		AiThread.Children.Add(new Border
 		{
 			Child = panel,
 			Style = (Style)FindResource("Card"),
 			Margin = new Thickness(0, 0, 40, 10),
 		});
-		AiScroll.ScrollToEnd();
+		ThreadScroller.ScrollToEnd();
 	}
 
 	// Render helpers.
@@ -339,28 +312,9 @@ public partial class MainWindow : Window
 		var holder = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
 		statusPanel.Children.Add(holder);
 		holder.Children.Add(T("Reading…", 12, false, "SoftBrush"));
-		// The system read runs off the UI thread. A faulted or cancelled task, or a null result,
-		// both show the "did not answer" text.
-		Task.Run(SecurityAudit.ReadSystem).ContinueWith(t => Dispatcher.Invoke(() =>
-		{
-			holder.Children.Clear();
-			if (t.Status != TaskStatus.RanToCompletion || t.Result is null)
-			{
-				holder.Children.Add(T(Loc.T("Windows did not answer the query, so this page cannot say anything. Restart the PC and try again."), 13, false, "SoftBrush"));
-				return;
-			}
-			var s = t.Result;
-			Row(holder, Loc.T("Virtualisation Based Security"), TriText(s.VirtualizationBasedSecurity, Loc.T("Turned on"), Loc.T("Off")));
-			// HVCI passes an empty "yes" text to TriText because Yes is handled before it. The
-			// locked-by-policy suffix is appended whatever the state is.
-			Row(holder, Loc.T("Hypervisor-enforced code integrity (HVCI)"),
-				(s.HypervisorEnforcedCodeIntegrity == Tri.Yes ? Loc.T("Turned on") : TriText(s.HypervisorEnforcedCodeIntegrity, "", Loc.T("Off"))) +
-					(s.HvciLocked ? "; " + Loc.T("turned on by policy, locked") : ""));
-			Row(holder, Loc.T("Microsoft vulnerable driver blocklist"), TriText(s.VulnerableDriverBlocklist, Loc.T("Turned on"), Loc.T("Off")));
-			Row(holder, Loc.T("Windows Defender"), Loc.T(s.AntivirusName));
-			if (s.NotNow.Length > 0) holder.Children.Add(T(Loc.T("Not right now: ") + Loc.T(s.NotNow), 12, false, "SoftBrush"));
-			if (s.Note.Length > 0) holder.Children.Add(T(Loc.T(s.Note), 12, false, "SoftBrush"));
-		}));
+		// The system read runs off the UI thread; ShowSystemSecurity shows the rows, or a "did not
+		// answer" line when the read failed.
+		Task.Run(SecurityAudit.ReadSystem).ContinueWith(t => ShowSystemSecurity(holder, t));
 
 		var status = T("", 12, false, "SoftBrush", new Thickness(0, 10, 0, 0));
 		var results = new StackPanel();
@@ -380,148 +334,6 @@ public partial class MainWindow : Window
 			: "Lists bundled in this version: " + string.Join(" · ", list.Sources.Select(s => $"{s.Name}{(s.Version.Length > 0 ? " " + s.Version : "")} ({s.Entries} entries)")) +
 				", snapshot " + list.Sources.FirstOrDefault()?.Built + ". " + string.Join(" ", list.Sources.Select(s => s.Name + ": " + s.Coverage)) + " A driver with no match is not thereby proven safe.",
 			11, false, "SoftBrush", new Thickness(0, 14, 0, 0)));
-	}
-
-	private async void RunAudit(TextBlock status, StackPanel results, bool loadedOnly)
-	{
-		// Ignored while another tool run is active; RunGuarded is presumably what sets and clears
-		// this flag.
-		if (_toolBusy) return;
-		results.Children.Clear();
-		await RunGuarded(status, async () =>
-		{
-			var report = await Task.Run(() => SecurityAudit.Check(loadedOnly));
-			_audit = report;
-			HistoryLog.Add(Loc.T("Known-vulnerable-driver check"), Loc.T("match") + ": " + report.Matches.Count);
-			status.Text = Loc.T("Checked ") + report.Checked + (loadedOnly ? Loc.T(" running kernel drivers") : Loc.T(" installed driver packages")) +
-				Loc.T(" against ") + string.Join(Loc.T(" and "), report.List.Sources.Select(s => $"{s.Name} {s.Version}".Trim())) + ".";
-
-			if (report.Matches.Count == 0)
-			{
-				results.Children.Add(T(Loc.T("No driver on either bundled list was found."), 14, true, "TextBrush"));
-				results.Children.Add(T(Loc.T("That means nothing here is known-vulnerable as of the data this version ships with. It does not mean every driver has been reviewed, and a driver the user does not trust can always be one of the lucky ones."), 12, false, "SoftBrush"));
-				return;
-			}
-
-			results.Children.Add(T(Loc.T("A match is an observation, not a verdict.") + " " + Loc.T("These lists track specific files, and an exact match is a strong signal Windows itself is built on. A name or category guess is only a lead — treat it as something to look into, never as a conclusion."), 12, false, "SoftBrush", new Thickness(0, 0, 0, 10)));
-
-			if (report.Merged.Count > 0)
-			{
-				var dups = new StackPanel();
-				dups.Children.Add(T(Loc.T("Each of these is on both lists"), 14, true));
-				dups.Children.Add(T(Loc.T("Listed for the same file, so nothing here depends on the list a given version bundles today."), 11, false, "SoftBrush", new Thickness(0, 4, 0, 6)));
-				foreach (var m in report.Merged)
-				{
-					// A merged entry without a current-list record falls back to its previous name
-					// and is labelled as present on the Intel list only.
-					var t = T(m.Current?.File ?? m.PreviousName + " (Intel only)", 13, true, "TextBrush");
-					if (m.Current is not null) t.Inlines.Add(new System.Windows.Documents.Run($"   {m.Current.Category}, {m.Current.Count} {Loc.T("entries")}") { Foreground = (Brush)FindResource("SoftBrush"), FontWeight = FontWeights.Normal });
-					dups.Children.Add(t);
-				}
-				results.Children.Add(Card(dups));
-			}
-			foreach (var m in report.Matches.OrderByDescending(m => m.Strong ? 1 : 0).ThenBy(m => (m.Hit ?? m.New!.Hits[0]).Driver))
-			{
-				var card = new StackPanel();
-				// Strong matches carry Current; other matches fall back to Hit, which is assumed
-				// non-null there.
-				var fileName = m.Current?.File ?? m.Hit!.Name;
-				card.Children.Add(T(m.Strong ? Loc.T("Exact file match") : Loc.T("Possible match — please look"), 12, true, m.Strong ? "DangerBrush" : "WarnBrush"));
-				card.Children.Add(T(m.Proof ?? (Loc.T("File: ") + fileName), 14, true, "TextBrush", new Thickness(0, 2, 0, 0)));
-				var meta = new List<string>();
-				if (m.Current is not null)
-				{
-					meta.Add($"{m.Current.Source} {m.Current.Version}: {Loc.Is(m.Current.Category)}");
-					// The hash is cut to at most 12 characters, so a shorter hash is shown whole.
-					meta.Add($"{Loc.T("hash")} {m.Current.Hash.Substring(0, Math.Min(12, m.Current.Hash.Length))}…");
-					meta.Add($"{Loc.T("list date")} {m.Current.Date}");
-				}
-				else
-				{
-					meta.Add($"{(m.Driver is { Length: > 0 } d ? Loc.T("package") + " " + d + ", " : "")}{Loc.Is(m.Hit!.Classification)} · SHA256 {m.Hit.Sha.Substring(0, Math.Min(12, m.Hit.Sha.Length))}…");
-					meta.Add(m.Driver is { Length: > 0 } ? Loc.T("package ") + m.Driver : (m.Hit.Pdb is { Length: > 0 } ? "PDB " + m.Hit.Pdb : (m.Hit.Internal is { Length: > 0 } ? Loc.T("name inside the file: ") + m.Hit.Internal : fileName)));
-				}
-				card.Children.Add(T(string.Join(" · ", meta), 11, false, "TextBrush", new Thickness(0, 2, 0, 0)));
-				card.Children.Add(T(m.Detail, 12, false, "SoftBrush", new Thickness(0, 4, 0, 2)));
-				if (loadedOnly)
-				{
-					// The running-device lookup is done only for loaded-only checks, because only
-					// then is the file known to be in use.
-					var f = _scan?.Find(r => string.Equals(r.Original, fileName, StringComparison.OrdinalIgnoreCase) && r.Device is not null);
-					card.Children.Add(T(f is not null ? $"{Loc.T("Currently in use by")} {Loc.Is(f.Device!.ClassLabel)}: {f.Device.DeviceName}" : $"{Loc.T("Currently in use by")} {fileName}", 12, false, "SoftBrush", new Thickness(0, 2, 0, 0)));
-				}
-				// The note cards form a fixed precedence: no New entry, then notes that could not
-				// be read, then no lines found, then the list's notes.
-				if (m.New is null)
-				{
-					card.Children.Add(T(Loc.T("Note: on the current (Microsoft) list this file is recorded under a different name, and it may no longer be on this one — BridaZo does not add notes for a package’s alias name."), 11, false, "SoftBrush", new Thickness(0, 4, 0, 2)));
-				}
-				else if (!m.README)
-				{
-					card.Children.Add(T(Loc.T("Could not consult the list notes for this version. The entry itself is unchanged."), 11, false, "SoftBrush", new Thickness(0, 4, 0, 2)));
-				}
-				else if (m.New.Hits.Count == 0)
-				{
-					card.Children.Add(T(Loc.T("BridaZo found no line for this file in the list notes. That does not contradict the entry above, and it is not the same as the notes clearing the file: the notes are free text, only some list the site’s download mirrors, and the check does not rely on them."), 11, false, "SoftBrush", new Thickness(0, 4, 0, 2)));
-				}
-				else
-				{
-					card.Children.Add(T(Loc.T("The list’s notes on this file:"), 11, true, "SoftBrush", new Thickness(0, 4, 0, 0)));
-					foreach (var n in m.New.RevocationNotes)
-					{
-						var rv = T(n.Note + "  (" + Loc.T("dated ") + n.Date + ")", 11, false, "TextBrush", new Thickness(0, 2, 0, 0));
-						rv.Foreground = (Brush)FindResource(m.Strong ? "DangerBrush" : "WarnBrush");
-						card.Children.Add(rv);
-					}
-					foreach (var n in m.New.ConfirmationNotes)
-					{
-						var t = T(n.Note + "  (" + Loc.T("dated ") + n.Date + ")", 11, false, "TextBrush", new Thickness(0, 2, 0, 0));
-						t.Foreground = (Brush)FindResource("DangerBrush");
-						card.Children.Add(t);
-					}
-					foreach (var n in m.New.LeadNotes)
-					{
-						card.Children.Add(T(n.Note + "  (" + Loc.T("dated ") + n.Date + ")", 11, false, "SoftBrush", new Thickness(0, 2, 0, 0)));
-					}
-				}
-				results.Children.Add(Card(card));
-
-				var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, -10, 0, 14) };
-				// Without a SHA from either the hit or the first note hit, no remove button is
-				// offered.
-				var sha = m.Hit?.Sha ?? m.New?.Hits.FirstOrDefault()?.Sha;
-				var dev = loadedOnly ? _scan?.FirstOrDefault(r => string.Equals(r.Original, fileName, StringComparison.OrdinalIgnoreCase))?.Device : null;
-				if (sha is not null)
-				{
-					var remove = new Button { Content = Loc.T("Remove this driver…"), Style = (Style)FindResource("DangerButton"), Margin = new Thickness(0, 0, 8, 0) };
-					remove.Click += async (_, _) =>
-					{
-						if (MsgBox.Show(this, $"{Loc.T("This file is on the published list of known vulnerable drivers.")}\n\n{Loc.Is(string.IsNullOrEmpty(m.Current?.File) ? m.Hit!.Name : m.Current!.File)}\n\n{Loc.T("Removing it is destructive, so it goes through Safe mode: the PC restarts and removes it before Windows follows its normal path for a driver in use, and without it there is no way to start. A restore point is created first. Use it when the driver is not one your PC needs — not because the list names it.")}", Loc.T("Remove a driver"), MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
-						SafeTarget? target = null;
-						// A device-bound, non-generic package with an INF name is removed as a
-						// driver package. Otherwise the file name without ".sys" is looked up as
-						// an inbox driver. If neither matches, nothing is changed.
-						if (dev is not null && !dev.IsGeneric && dev.InfName is { Length: > 0 })
-							target = new SafeTarget(SafeKind.DriverPackage, dev.InfName, dev.DeviceName, dev.ManufacturerLabel, null, null);
-						else if (_inbox.Search(null, fileName.Replace(".sys", "", StringComparison.OrdinalIgnoreCase)) is { Count: > 0 } inbox)
-							target = new SafeTarget(SafeKind.InboxDriver, fileName.Replace(".sys", "", StringComparison.OrdinalIgnoreCase), fileName, "Windows", null, null);
-						if (target is null) { HistoryLog.Add("Driver", "could not identify the driver on disk for " + fileName); status.Text = Loc.T("Could not match this file to anything BridaZo can remove safely.") + " " + Loc.T("Nothing was changed."); return; }
-						// The Safe mode confirmation is a second gate after the warning dialog
-						// above; declining either one leaves the PC untouched.
-						if (!await ConfirmSafeMode(target)) return;
-						var job = LifeRaft.Create(target);
-						HistoryLog.Add((target.Kind == SafeKind.InboxDriver ? "Driver" : "Driver package") + $" {target.RestartLabel} (list match)", target.Label);
-						// The history entry is written before the restart starts, so the record
-						// survives the reboot.
-						job.StartAndRestart();
-						status.Text = Loc.T("The PC is restarting. After it starts, open BridaZo and go back to Transaction to finish.");
-					};
-					actions.Children.Add(remove);
-					if (!loadedOnly) actions.Children.Add(Btn(Loc.T("Show its packages"), () => { new DriverExplorer().Show(); }));
-				}
-				results.Children.Add(actions);
-			}
-		});
 	}
 
 	private void SaveText(string title, string name, string filter, string text, TextBlock status)
@@ -597,21 +409,9 @@ public partial class MainWindow : Window
 		row.Children.Add(Btn("Check the ways back", async () =>
 		{
 			result.Children.Clear();
-			result.Children.Add(T(Loc.T("Reading…"), 12, false, "SoftBrush"));
 			try
 			{
-				var report = await Task.Run(() => BridaZo.App.Tools.Rollback.Check(_scan)) ;
-				result.Children.Clear();
-				// Every WayBack value without its own label, including None, falls through to
-				// "Could not be determined". None is still coloured with the danger brush in box.
-				string label(WayBack w) => w switch { WayBack.Verified => Loc.T("A known version is on disk — how to get it back is below"), WayBack.Restorable => Loc.T("No driver copy on disk, but a restore point includes it"), WayBack.Recoverable => Loc.T("No local copy, but Life Raft / Transaction saved one"), WayBack.Probably => Loc.T("No copy found anywhere BridaZo looks"), _ => Loc.T("Could not be determined") };
-				void box(WayBack w, string body) { var t = T(label(w), 13, true, w == WayBack.Verified ? "TextBrush" : w == WayBack.None ? "DangerBrush" : "SoftBrush"); result.Children.Add(t); result.Children.Add(T(body, 12, false, "SoftBrush", new Thickness(0, 2, 0, 10))); }
-				// The four boxes always render in a fixed order: saved version, restore point,
-				// saved copy, not found. Each box shows its own Way.
-				box(report.Store.Way, report.Store.Body + (report.Store.ManifestReason is { Length: > 0 } r ? "\n" + r : ""));
-				box(report.Store.Restore.Way, report.Store.Restore.Body + (report.Restore.CreatedFlag is { Length: > 0 } ? "\n" + report.Restore.CreatedFlag : ""));
-				box(report.Store.Recoverable.Way, report.Store.Recoverable.Body);
-				box(report.Store.Probably.Way, report.Store.Probably.Body);
+				await RunRollbackInspector(status, result);
 			}
 			catch (Exception ex) { status.Text = Loc.T("The check failed: ") + ex.Message; }
 		}));
