@@ -500,9 +500,16 @@ public partial class MainWindow
 
     // ---- History, Settings, About --------------------------------------------
 
-    private void History_Export(object sender, RoutedEventArgs e) =>
-        SaveText("Save the activity history", "bridazo-history.csv", "CSV (*.csv)|*.csv",
-            Export.Csv(["Time", "Action", "Detail"], HistoryLog.Read().Select(h => new[] { h.Time, h.Action, h.Detail })), Status);
+    /// <summary>Saves the activity history as CSV; the Devices page's Export… saves its device list instead.</summary>
+    private void History_Export(object sender, RoutedEventArgs e)
+    {
+        if (DevicesPage.IsVisible)
+            SaveText("Save the device list", "bridazo-devices.csv", "CSV (*.csv)|*.csv", Export.Csv(["Device", "Maker", "Type", "Driver", "Date", "Signature", "Status"],
+                _all.Select(r => new[] { r.Name, r.Vendor, r.Category, r.Version, r.DateText, r.SignedText, r.Status })), Status);
+        else
+            SaveText("Save the activity history", "bridazo-history.csv", "CSV (*.csv)|*.csv",
+                Export.Csv(["Time", "Action", "Detail"], HistoryLog.Read().Select(h => new[] { h.Time, h.Action, h.Detail })), Status);
+    }
 
     private void History_Clear(object sender, RoutedEventArgs e)
     {
