@@ -477,6 +477,7 @@ public partial class MainWindow
         p.Children.Add(Pair("DKIM", Auth(r.Dkim, r.DkimAligned)));
         p.Children.Add(Pair("DMARC", Auth(r.Dmarc, false)));
         EmailResult.Children.Add(Card(p));
+        ToolsEmailHeaderStatus.Text = "Last header checked: " + r.Verdict;
     }
 
     private async void Startup_Refresh(object sender, RoutedEventArgs e)
