@@ -13,11 +13,11 @@ public class CliTests
     }
 
     [Fact]
-    public void Version_prints_the_program_version()
+    public void Version_prints_the_version_the_window_title_shows()
     {
         var (code, output, _) = BridaZoProgram.Run("version");
         Assert.Equal(0, code);
-        Assert.Equal(typeof(Cli).Assembly.GetName().Version!.ToString(3), output.Trim());
+        Assert.Equal("2.2.0", output.Trim());
     }
 
     [Fact]

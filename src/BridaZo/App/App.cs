@@ -29,6 +29,7 @@ public partial class App
     /// <summary>--selftest: prints the offline checks; exit code 1 when any of them fails.</summary>
     internal static int RunSelfTest()
     {
+        Cli.AttachCallerConsole();
         var report = SelfTest.Run();
         Console.Write(report);
         return report.Split('\n').Any(l => l.StartsWith("FAIL", StringComparison.Ordinal)) ? 1 : 0;

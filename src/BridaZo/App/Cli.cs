@@ -73,14 +73,19 @@ internal static class Cli
     [DllImport("kernel32.dll", SetLastError = false)]
     private static extern bool AttachConsole(int processId);
 
+    /// <summary>WinExe has no console. Attaches to the caller's so redirection to a file or a pipe works from cmd and PowerShell.</summary>
+    internal static void AttachCallerConsole()
+    {
+        if (OperatingSystem.IsWindows()) AttachConsole(unchecked((int)0xFFFFFFFF));
+    }
+
     /// <summary>
     /// Returns the process exit code: 0 done, 1 could not do it, 2 wrong arguments. Expects args[0]
     /// to be a command, as IsCommand checks first.
     /// </summary>
     public static int Run(string[] args)
     {
-        // WinExe has no console. Attach to the caller's so redirection to a file or a pipe works from cmd and PowerShell.
-        if (OperatingSystem.IsWindows()) AttachConsole(unchecked((int)0xFFFFFFFF));
+        AttachCallerConsole();
         // AutoFlush keeps output in order with stderr and complete if the process ends early; a
         // stream that cannot be opened becomes TextWriter.Null, so writes never throw.
         var stdout = OpenConsole(Console.OpenStandardOutput());

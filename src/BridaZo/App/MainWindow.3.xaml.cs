@@ -206,9 +206,9 @@ public partial class MainWindow : Window
         ShowPrices();
         Loaded += async (_, _) =>
         {
-            // In dev mode the automatic scan is skipped. The scan is not awaited so offer, license
+            // In dev and screenshot mode the automatic scan is skipped. The scan is not awaited so offer, license
             // and update checks start without waiting for it.
-            if (!App.DevMode && _settings.AutoScan) _ = ScanAsync();
+            if (!App.DevMode && !App.ShotMode && _settings.AutoScan) _ = ScanAsync();
             LoadRestoreStatAsync();
             await LoadOfferAsync(null);
             RefreshLicenseAsync();

@@ -50,7 +50,7 @@ public partial class MainWindow : Window
             if (newP == null) return ((PassportDiff?)null, newErr);
             (PassportManifest? oldP, string oldPath, string oldErr) = PassportDiff.LoadAny(oldFolder);
             if (oldP == null) return ((PassportDiff?)null, oldErr);
-            return (PassportDiff.Compare(newP, oldP, newPath, oldPath), "");
+            return (PassportDiff.Compare(oldP, newP, oldPath, newPath), "");
         });
         // A null diff means one of the loads failed, so the status shows that load's error and no
         // history entry or export buttons are added.

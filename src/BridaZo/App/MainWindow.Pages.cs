@@ -31,6 +31,10 @@ public partial class MainWindow
 
     private static Visibility Vis(bool on) => on ? Visibility.Visible : Visibility.Collapsed;
 
+    /// <summary>The Security page's line on the rollback file: when it was saved and what it holds.</summary>
+    private void ShowRollbackAvailability() => RollbackAvailability.Text = Passport.Load(folder) is { } m
+        ? $"Saved {m.Created[..Math.Min(10, m.Created.Length)]}: {m.Drivers.Count} third-party drivers." : "Not created yet";
+
     /// <summary>The pages ShowPage did not know, shown for their sidebar tag and filled as they open.</summary>
     private void ShowMorePages(string tag)
     {
@@ -46,8 +50,7 @@ public partial class MainWindow
         if (tag == "Plan") LoadPlanAsync();
         if (tag == "Audit")
         {
-            RollbackAvailability.Text = Passport.Load(folder) is { } m
-                ? $"Saved {m.Created[..Math.Min(10, m.Created.Length)]}: {m.Drivers.Count} third-party drivers." : "Not created yet";
+            ShowRollbackAvailability();
             if (AuditBootHolder.Children.Count == 0) Security_CheckBoot(this, new RoutedEventArgs());
         }
         if (tag == "Startup" && _startup is null) Startup_Refresh(this, new RoutedEventArgs());
@@ -385,23 +388,23 @@ public partial class MainWindow
         catch (Exception ex) { RollbackStatus.Text = "Could not prepare the rollback folder: " + ex.Message; return; }
         RollbackStatus.Text = "";
         await RunGuarded(RollbackStatus, () => Passport_Click(sender, e));
+        ShowRollbackAvailability();
     }
 
-    /// <summary>Undoes the last driver update when the watchdog recorded one, else restores the rollback file (Pro).</summary>
+    /// <summary>Restores the rollback file (Pro); the watchdog's undo is the Home banner's Roll back button.</summary>
     private async void Security_ApplyRollback(object sender, RoutedEventArgs e)
     {
         if (_toolBusy) return;
-        var watched = Watchdog.Load() is not null;
-        if (!watched && !_license.Load().IsPro)
+        if (!_license.Load().IsPro)
         {
             RollbackStatus.Text = "Restoring from a Passport is part of BridaZo Pro. (The Rescue Bundle's Restore-Drivers.cmd restores for free.)";
             GoTo("Pro");
             return;
         }
         if (!EnsureAdmin()) return;
-        if (MsgBox.Show(this, watched ? "Put back the drivers the last driver update replaced?" : "Restore the drivers saved in the rollback file? A restore point is created first.",
+        if (MsgBox.Show(this, "Restore the drivers saved in the rollback file? A restore point is created first.",
             "BridaZo", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
-        await RunGuarded(RollbackStatus, () => watched ? Rollback_Click(sender, e) : Restore_Click(sender, e));
+        await RunGuarded(RollbackStatus, () => Restore_Click(sender, e));
     }
 
     private async void SetupSecurity_Refresh(object sender, RoutedEventArgs e)

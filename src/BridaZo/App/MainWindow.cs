@@ -295,6 +295,7 @@ public partial class MainWindow : Window
 
     private void BuildPassport2(string text)
     {
+        ToolBody.Children.Clear();
         BuildPassport();
         ToolBody.Children.Add(T(text, 12, false, "CyanBrush", new Thickness(0, 10, 0, 0)));
     }
@@ -322,12 +323,12 @@ public partial class MainWindow : Window
             var (rp, rpMessage) = await System.Threading.Tasks.Task.Run(() => RestorePoint.Ensure("Before BridaZo passport restore"));
             if (!rp) { status.Text = "No restore point is available, so nothing was installed. " + rpMessage; return; }
             var r = await System.Threading.Tasks.Task.Run(() => Passport.Restore(folder, x => Dispatcher.Invoke(() => status.Text = x + "…")));
+            if (!r.Ok) { status.Text = r.Message; return; }
             status.Text = "";
             var t = $"Restore finished. {r.Message} A restore point was made first.\n\nIf a device misbehaves afterwards, the Data And Backup page can put the PC back to that restore point.";
             // The page is rebuilt inside the guarded body, so a restore that throws keeps its
             // error in the status text.
-            BuildPassport();
-            ToolBody.Children.Add(T(t, 12, false, "CyanBrush", new Thickness(0, 10, 0, 0)));
+            BuildPassport2(t);
         });
     }
 
