@@ -140,12 +140,7 @@ public partial class MainWindow : Window
             // they run off the UI thread; only devices with a nonzero problem code are kept.
             var (machine, problems) = await Task.Run(() =>
                 (Oem.MachineInfo.Detect(), Tools.Pnp.Devices().Where(d => d.ProblemCode != 0).ToList()));
-            var health = Tools.Health.Compute(
-                _all.Count,
-                _all.Count(x => !x.Source.IsSigned),
-                _all.Count(x => x.Status == "Worth a look"),
-                problems.Count,
-                _all.Any(x => x.Name.Contains("Basic Display", StringComparison.OrdinalIgnoreCase)));
+            var health = ScanHealth(problems.Count);
             var path = Tools.Report.Save(Tools.Report.Build(machine, _all, health, problems));
             HistoryLog.Add("Report", path);
             Status.Text = "Report saved: " + path;

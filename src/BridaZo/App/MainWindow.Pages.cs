@@ -74,14 +74,17 @@ public partial class MainWindow
         _plan = null;
         DeviceVendorFilter.ItemsSource = _all.Select(r => r.Vendor).Distinct().Order().Prepend(AllVendors).ToList();
         DeviceVendorFilter.SelectedIndex = 0;
-        var health = Health.Compute(_all.Count, _all.Count(x => !x.Source.IsSigned), _all.Count(x => x.Status == "Worth a look"),
-            problems, _all.Any(x => x.Name.Contains("Basic Display", StringComparison.OrdinalIgnoreCase)));
+        var health = ScanHealth(problems);
         HomeHealthValue.Text = health.Score.ToString();
         HomeHealthLabel.Text = "My health: " + health.Label;
         HomeVerdictText.Text = string.Join("\n", health.Reasons);
         HomeCounts.Text = $"{_all.Count} drivers · {_items.Count} update(s) offered · {problems} device problem(s)";
         HeaderRight.Text = "Checked " + DateTime.Now.ToString("HH:mm");
     }
+
+    /// <summary>The scanned drivers' health with <paramref name="problems"/> problem devices: the Home card's and the saved report's score.</summary>
+    private HealthResult ScanHealth(int problems) => Health.Compute(_all.Count, _all.Count(x => !x.Source.IsSigned),
+        _all.Count(x => x.Status == "Worth a look"), problems, _all.Any(x => x.Name.Contains("Basic Display", StringComparison.OrdinalIgnoreCase)));
 
     // ---- Home ---------------------------------------------------------------
 
