@@ -118,9 +118,8 @@ public static class StoreCleanup
             var p = packages[i];
             // Runs from 0.1 toward 1; an empty list never enters the loop.
             progress(0.1 + 0.9 * i / packages.Count, $"Removing {p.OriginalInf} {p.Version}…");
-            // ModernPnpUtil picks the command syntax; both forms delete by published name.
-            var (code, _) = Pnp.ModernPnpUtil ? Pnp.Run("pnputil.exe", "/delete-driver " + p.PublishedInf, 600_000)
-                                              : Pnp.Run("pnputil.exe", "-d " + p.PublishedInf, 600_000);
+            // DeleteDriver picks the command syntax (ModernPnpUtil); both forms delete by published name.
+            var code = Pnp.DeleteDriver(p.PublishedInf);
             // Windows refuses to remove a driver while a device is using it: pnputil says so
             // and leaves the package in the store. The copy is kept by the OS, not by us.
             if (code == 0 && !Directory.Exists(p.Folder)) { removed++; freed += p.Bytes; continue; }
