@@ -67,6 +67,14 @@ public class CliTests
     }
 
     [Fact]
+    public void Passport_diff_summary_names_a_windows_change()
+    {
+        var diff = BridaZo.App.Tools.PassportDiff.Compare(new() { Windows = "10.0.22631" }, new() { Windows = "10.0.26100" });
+
+        Assert.StartsWith("1 PC detail changed", diff.Summary());
+    }
+
+    [Fact]
     public void Install_cli_writes_the_launcher_beside_the_program_and_leaves_a_foreign_one_alone()
     {
         var copy = Directory.CreateTempSubdirectory().FullName;

@@ -87,8 +87,8 @@ internal static class Loc
         if (cur == s)
             foreach (var (from, to) in Plain)
                 if (cur.Contains(from, StringComparison.Ordinal)) cur = cur.Replace(from, to, StringComparison.Ordinal);
-        if (Cache.Count < 4000) Cache[s] = cur; // bounded: ever-changing value strings can not grow it forever
-        Outputs.Add(cur);
+        // bounded: ever-changing value strings can not grow the cache or the output set forever
+        if (Cache.Count < 4000) { Cache[s] = cur; Outputs.Add(cur); }
         return cur;
     }
 

@@ -260,10 +260,9 @@ public partial class MainWindow : Window
         {
             if ((string)rb.Tag == navTag)
             {
-                // Setting IsChecked on an unchecked button raises OnNav, which shows the page; if
-                // it is already checked no event fires, so the explicit ShowPage below must cover
-                // that case.
-                if (rb.IsChecked != true) rb.IsChecked = true; else break;  // not checked: event fires
+                // The sidebar entry is only marked here: OnNav runs on Click, so setting IsChecked
+                // shows nothing and the ShowPage below opens the page either way.
+                if (rb.IsChecked != true) rb.IsChecked = true; else break;
                 break;
             }
         }

@@ -552,9 +552,9 @@ public partial class MainWindow : Window
             var current = typeof(MainWindow).Assembly.GetName().Version ?? new Version(0, 0);
             // Only major.minor.build are compared, so a server version that differs only in the
             // revision part never shows the card. Build is clamped to 0 because Version reports -1
-            // when the assembly version has no build part. For example, current 2.3 with build -1
-            // becomes 2.3.0, and 2.3.0 from the server is not newer.
-            if (latest <= new Version(current.Major, current.Minor, Math.Max(current.Build, 0))) return;
+            // when a version has no build part. For example, current 2.3 with build -1
+            // becomes 2.3.0, and 2.3.0.0 from the server is not newer.
+            if (new Version(latest.Major, latest.Minor, Math.Max(latest.Build, 0)) <= new Version(current.Major, current.Minor, Math.Max(current.Build, 0))) return;
 
             // The url is kept only when it starts with this exact prefix. A value that fails the
             // check leaves _updateUrl unchanged rather than clearing it.

@@ -180,7 +180,7 @@ public partial class MainWindow
             foreach (var r in f.Resources)
                 fwBody.Children.Add(Pair("Firmware resources reported to Windows: " + r.Name, (r.Provider + " " + r.Version + (r.Date.Length > 0 ? ", " + r.Date : "")).Trim()));
             foreach (var kv in f.UpdateHistory)
-                fwBody.Children.Add(Pair("Firmware resources reported to Windows: " + kv.Key, kv.Value));
+                fwBody.Children.Add(Pair("Firmware update history: " + kv.Key, kv.Value));
             fwBody.Children.Add(T("BridaZo does not judge firmware by its age and never flashes or downloads a BIOS. Whether a newer version exists is answered only by an update source you trust: Windows Update above, or the maker's own page.", 11, false, "SoftBrush", new Thickness(0, 6, 0, 8)));
             var fwRow = new WrapPanel();
             // The support-page button appears only when a maker's URL is known.

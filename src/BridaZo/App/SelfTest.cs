@@ -245,7 +245,7 @@ internal static class SelfTest
             && !sNot.SourceDetail.Contains("Driver updates are set by policy"));
         var nsu2 = new System.Collections.Generic.Dictionary<string, object> {
             ["SOFTWARE\\Policies\\Microsoft\\Windows\\WindowsUpdate|SetPolicyDrivenUpdateSourceForDriverUpdates"] = 1,
-            ["SOFTWARE\\Policies\\Microsoft\\Windows\\WindowsUpdate|UseUpdateClassPolicySource"] = 1 };
+            ["SOFTWARE\\Policies\\Microsoft\\Windows\\WindowsUpdate\\AU|UseUpdateClassPolicySource"] = 1 };
         var sYes = BridaZo.App.Tools.UpdatePolicy.Evaluate((string k, string n) => nsu2.TryGetValue(k + "|" + n, out var v) ? v : null, false, false);
         T("Update policy: with UseUpdateClassPolicySource=1 the driver source is effective",
             sYes.SourceDetail.Contains("Driver updates are set by policy to come from the managed update server"));

@@ -44,9 +44,10 @@ public static class DriverScan
         var pct = 14;
         while (!search.IsCompleted)
         {
-            // Cancellation makes the delay throw and leaves this loop while the search task keeps
-            // running.
+            // Cancellation ends the delay at once; the throw after it leaves this loop while the
+            // search task keeps running.
             await Task.WhenAny(search, Task.Delay(900, ct));
+            ct.ThrowIfCancellationRequested();
             // Three points per tick up to 50, then one, stopping below 78 so the bar never passes
             // the next stage's 82.
             if (pct < 78) { pct += pct < 50 ? 3 : 1; progress(pct, "Asking Windows Update for drivers made for this PC…"); }

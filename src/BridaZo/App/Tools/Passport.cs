@@ -140,7 +140,7 @@ public static class Passport
         // Every manifest path, once resolved, must stay inside the Passport folder.
         var listed = m.Files.Select(f => Path.GetFullPath(Path.Combine(root, f.Path))).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var p in listed)
-            if (!p.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            if (!p.StartsWith(Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return (false, "The manifest points outside the Passport folder.");
         var drivers = Path.Combine(root, "drivers");
         // Unlisted files are looked for only under drivers, so passport.json and anything else

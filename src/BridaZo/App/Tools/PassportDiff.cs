@@ -38,9 +38,11 @@ public sealed class PassportDiff
         P(Count("Added"), "driver added", "drivers added");
         P(Count("Removed"), "driver removed", "drivers removed");
         P(Count("ProviderChanged"), "driver changed provider", "drivers changed provider");
+        P(Count("PackageChanged"), "driver package changed", "driver packages changed");
         P(Count("Ambiguous"), "group of similar devices changed (cannot be paired reliably)", "groups of similar devices changed (cannot be paired reliably)");
         P(Count("ProblemAppeared"), "new device problem", "new device problems");
         P(Count("ProblemCleared"), "device problem gone", "device problems gone");
+        P(Count("PcChanged"), "PC detail changed (Windows, architecture or model)", "PC details changed (Windows, architecture or model)");
         return string.Join(", ", parts) + $". {Unchanged} unchanged.";
     }
 

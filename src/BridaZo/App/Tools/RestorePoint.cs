@@ -54,12 +54,13 @@ public static class RestorePoint
     /// </summary>
     public static (bool Available, string Message) Ensure(string description)
     {
+        var asked = DateTime.Now;
         var (error, last) = Query(description);
         // A point counts when it is under 25 hours old. The extra hour covers the 24-hour Windows
-        // limit plus clock slack. An error alongside a recent point means Windows reused that
-        // point instead of making a new one.
+        // limit plus clock slack. A newest point older than the request means Windows reused that
+        // point instead of making a new one (the daily limit is only a warning, not an error).
         if (last != null && DateTime.Now - last.Value.ToLocalTime() < TimeSpan.FromHours(25))
-            return (true, error.Length == 0 ? "A restore point was created."
+            return (true, error.Length == 0 && last.Value.ToLocalTime() >= asked ? "A restore point was created."
                                             : $"Windows allows one restore point per day; the one from {last.Value.ToLocalTime():g} is fresh enough.");
         return (false, error.Length > 0 ? error
             : "No restore point could be created. System Protection may be turned off for this drive.");

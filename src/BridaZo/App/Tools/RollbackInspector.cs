@@ -60,7 +60,7 @@ public static class RollbackInspector
                 // IDs never match.
                 var match = m.Drivers.FirstOrDefault(x =>
                     (x.InstanceId.Length > 0 && x.InstanceId.Equals(d.InstanceId, StringComparison.OrdinalIgnoreCase))
-                    || (x.HardwareId.Length > 0 && x.Device == d.DeviceName && x.Class == d.Class));
+                    || (x.InstanceId.Length == 0 && x.HardwareId.Length > 0 && x.Device == d.DeviceName && x.Class == d.Class));
                 if (match == null) continue;
                 pVersion = match.Version;
                 // Only the date part is kept: "2024-05-01T10:00:00Z" becomes "2024-05-01". Shorter

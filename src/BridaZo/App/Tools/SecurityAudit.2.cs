@@ -84,8 +84,9 @@ public static class SecurityAudit
         var p = raw.Trim().Trim('"');
         // WMI sometimes tacks arguments onto the driver path (`\??\C:\...\x.sys --service ...`).
         // Cut at the extension rather than at the first space because Windows paths really do
-        // contain spaces ("Program Files", "BattlEye Innovations" and so on).
-        var sys = p.IndexOf(".sys", StringComparison.OrdinalIgnoreCase);
+        // contain spaces ("Program Files", "BattlEye Innovations" and so on). Only a ".sys" that
+        // ends the path or is followed by a space counts, so a folder such as "Vendor.System" is kept.
+        var sys = (p + " ").IndexOf(".sys ", StringComparison.OrdinalIgnoreCase);
         // Requires the extension after position 0, so a path that starts with ".sys" is left
         // whole.
         if (sys > 0) p = p[..(sys + 4)];

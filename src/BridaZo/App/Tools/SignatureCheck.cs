@@ -96,7 +96,8 @@ public static partial class SignatureCheck
             // embedded".
             return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
         }
-        finally { Marshal.FreeHGlobal(fi); }
+        // DestroyStructure releases the path string StructureToPtr marshalled.
+        finally { Marshal.DestroyStructure<WINTRUST_FILE_INFO>(fi); Marshal.FreeHGlobal(fi); }
     }
 
     // First the SHA-256 catalogs, then the legacy SHA-1 store.

@@ -42,7 +42,7 @@ public static class UpdatePolicy
         int driversExcludedMdm = (reg(@"SOFTWARE\Microsoft\PolicyManager\current\device\Update", "ExcludeWUDriversInQualityUpdate") as int?) ?? -1;
         int updateSource = (reg(@"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate", "SetPolicyDrivenUpdateSourceForDriverUpdates") as int?) ?? -1;
         int disableWUAccess = (reg(@"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate", "DisableWindowsUpdateAccess") as int?) ?? -1;
-        int classPolicy = (reg(@"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate", "UseUpdateClassPolicySource") as int?) ?? -1;
+        int classPolicy = (reg(@"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU", "UseUpdateClassPolicySource") as int?) ?? -1;
         // Build 14393 is the cut-off used here for the driver-exclusion and MDM policies; any
         // major version below 10 also counts as too old.
         bool driverPolicyUnavailable = Environment.OSVersion.Version.Major < 10 || Environment.OSVersion.Version.Build < 14393;
