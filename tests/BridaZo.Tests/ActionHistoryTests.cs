@@ -1,3 +1,4 @@
+using System.Globalization;
 using RainCleaner.Core.History;
 
 namespace BridaZo.Tests;
@@ -53,6 +54,24 @@ public class ActionHistoryTests : IDisposable
         new ActionHistory(_dir).Append(Entry("2025-01-15T00:00:00+00:00", "x"));
 
         Assert.Equal(["2024-02.jsonl", "2025-01.jsonl", "2026-06.jsonl"], Directory.GetFiles(_dir).Select(Path.GetFileName).Order());
+    }
+
+    [Fact]
+    public void Month_files_are_named_by_the_Gregorian_year_whatever_the_culture()
+    {
+        File.WriteAllText(Path.Combine(_dir, "2024-12.jsonl"), "");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            new ActionHistory(_dir, restrictAccess: false).Append(Entry("2025-01-15T00:00:00+00:00", "x"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+
+        Assert.Equal(["2024-12.jsonl", "2025-01.jsonl"], Directory.GetFiles(_dir).Select(Path.GetFileName).Order());
     }
 
     [Fact]
