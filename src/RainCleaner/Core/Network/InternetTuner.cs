@@ -130,7 +130,7 @@ public sealed class InternetTuner
             Detail = throttle is null ? "10" : throttle == unchecked((int)0xFFFFFFFF) ? "off" : throttle.Value.ToString(),
         });
 
-        var autotune = NetshValue("autotuninglevel");
+        var autotune = NetshValue("Auto-Tuning Level");
         list.Add(new NetTweak
         {
             Id = "net.tweak.autotuning",
@@ -258,7 +258,7 @@ public sealed class InternetTuner
         var state = State();
         // If the netsh output cannot be read, the earlier level stays null and RevertAutotuning
         // later refuses to run.
-        if (!state.AutotuneChanged) state.AutotuneBefore = NetshValue("autotuninglevel");
+        if (!state.AutotuneChanged) state.AutotuneBefore = NetshValue("Auto-Tuning Level");
         var ok = Netsh("int tcp set global autotuninglevel=normal");
         if (ok) { state.AutotuneChanged = true; Save(state); }
         Log(HistoryKind.NetTweak, "TCP auto-tuning → normal", "autotuninglevel", state.AutotuneBefore ?? "unknown", "normal", null, ok);
