@@ -24,7 +24,7 @@ public sealed class InternetTuner
     {
         // An empty adapter name means no usable connection was found, and the gateway ping is then
         // skipped.
-        var (adapter, gateway, dns, linkSpeed) = ActiveAdapter();
+        var (adapter, gateway, dns, _, linkSpeed) = ActiveAdapter();
         var gatewayMs = gateway is null ? null : PingMedian(gateway, 4);
         var (internetMs, jitter) = PingWithJitter("1.1.1.1", 5);
 
@@ -47,7 +47,7 @@ public sealed class InternetTuner
     /// <summary>A connection that is up, has a gateway, and is the one carrying the traffic.
     /// Picked by link speed among those with a gateway, since a wired adapter and Wi-Fi can both
     /// be up at once and only one is in use.</summary>
-    private static (string Adapter, string? Gateway, string? Dns, long? LinkSpeed) ActiveAdapter()
+    private static (string Adapter, string? Gateway, string? Dns, string? SecondDns, long? LinkSpeed) ActiveAdapter()
     {
         try
         {
@@ -60,17 +60,17 @@ public sealed class InternetTuner
                     .Any(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
                            && !g.Address.Equals(System.Net.IPAddress.Any)));
 
-            if (best is null) return ("", null, null, null);
+            if (best is null) return ("", null, null, null, null);
 
             var ip = best.GetIPProperties();
             var gateway = ip.GatewayAddresses
                 .FirstOrDefault(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)?.Address.ToString();
-            var dns = ip.DnsAddresses.FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)?.ToString();
+            var dns = ip.DnsAddresses.Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).Select(a => a.ToString()).ToList();
 
             // A link speed of zero or less is reported as unknown rather than as 0.
-            return (best.Name, gateway, dns, best.Speed > 0 ? best.Speed : null);
+            return (best.Name, gateway, dns.FirstOrDefault(), dns.ElementAtOrDefault(1), best.Speed > 0 ? best.Speed : null);
         }
-        catch { return ("", null, null, null); }
+        catch { return ("", null, null, null, null); }
     }
 
     private static double? PingMedian(string host, int count) => PingWithJitter(host, count).Median;
@@ -150,7 +150,7 @@ public sealed class InternetTuner
     /// address is optional: some networks only need a primary, and a bad secondary helps nothing.</summary>
     public bool ApplyDns(string address, string? secondary = null)
     {
-        var (adapter, _, current, _) = ActiveAdapter();
+        var (adapter, _, current, currentSecond, _) = ActiveAdapter();
         if (adapter.Length == 0) return false;
         if (!System.Net.IPAddress.TryParse(address, out _)) return false;
         if (secondary is not null && !System.Net.IPAddress.TryParse(secondary, out _)) return false;
@@ -163,6 +163,7 @@ public sealed class InternetTuner
             state.Adapter = adapter;
             state.DnsBefore = current;
             state.DnsWasAutomatic = IsDnsAutomatic(adapter);
+            state.DnsSecondBefore = state.DnsWasAutomatic ? null : currentSecond;
         }
 
         var ok = Netsh($"interface ipv4 set dnsservers name=\"{adapter}\" source=static address={address} register=primary validate=no");
@@ -196,8 +197,9 @@ public sealed class InternetTuner
         var ok = state.DnsWasAutomatic || state.DnsBefore is null
             ? Netsh($"interface ipv4 set dnsservers name=\"{state.Adapter}\" source=dhcp")
             : Netsh($"interface ipv4 set dnsservers name=\"{state.Adapter}\" source=static address={state.DnsBefore} register=primary validate=no");
+        if (ok && state.DnsSecondBefore is not null) Netsh($"interface ipv4 add dnsservers name=\"{state.Adapter}\" address={state.DnsSecondBefore} index=2 validate=no");
 
-        var backTo = state.DnsWasAutomatic || state.DnsBefore is null ? "automatic (DHCP)" : state.DnsBefore;
+        var backTo = state.DnsWasAutomatic || state.DnsBefore is null ? "automatic (DHCP)" : state.DnsBefore + (state.DnsSecondBefore is null ? "" : ", " + state.DnsSecondBefore);
         if (ok)
         {
             state.DnsChanged = false;
@@ -361,6 +363,7 @@ public sealed class InternetTuner
         public bool DnsChanged { get; set; }
         public string? Adapter { get; set; }
         public string? DnsBefore { get; set; }
+        public string? DnsSecondBefore { get; set; }
         public bool DnsWasAutomatic { get; set; }
         public int? ThrottleBefore { get; set; }
         public bool ThrottleChanged { get; set; }
