@@ -82,13 +82,15 @@ public sealed class RecycleBinScanner : IScanner
     public static bool Empty() => SHEmptyRecycleBin(IntPtr.Zero, null, 7u) == 0;
 
     /// <summary>
-    /// Pack = 4 puts the 64-bit fields straight after the 4-byte cbSize, giving a 20-byte struct.
-    /// Default packing would make it 24 and shift both fields.
+    /// shellapi.h packs this struct to 20 bytes only in 32-bit builds; in 64-bit ones the 64-bit
+    /// fields sit at offsets 8 and 16, giving 24. A pointer-sized cbSize with Pack = 4 yields both:
+    /// its upper half fills the 64-bit padding with zero, and on little-endian Windows the DWORD
+    /// cbSize still reads the size.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct SHQUERYRBINFO
     {
-        public int cbSize;
+        public nint cbSize;
         public long i64Size;
         public long i64NumItems;
     }
