@@ -224,12 +224,14 @@ public sealed class VendorDrivers
             using var p = Process.Start(info);
             // -1 with empty output marks a process that did not start.
             if (p is null) return (-1, "");
-            // Both streams are read to the end before the wait; the output is stdout followed by
-            // stderr.
-            var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            // Both streams are read in the background during the wait, so neither a stalled process
+            // nor a full stderr pipe holds off the timeout; the output is stdout followed by stderr.
+            var stdout = p.StandardOutput.ReadToEndAsync();
+            var stderr = p.StandardError.ReadToEndAsync();
             p.WaitForExit(timeoutMs);
-            // A process still running after the timeout reports -1 instead of an exit code.
-            return (p.HasExited ? p.ExitCode : -1, output);
+            // A process still running after the timeout reports -1 instead of an exit code, and no
+            // output.
+            return p.HasExited ? (p.ExitCode, stdout.Result + stderr.Result) : (-1, "");
         }
         catch (Exception ex) { return (-1, ex.Message); }
     }
