@@ -42,7 +42,7 @@ public class InternetTunerTests
         Assert.Equal(["fast", "slow", "silent", "forged"], results.Select(r => r.Name));
         Assert.Equal([5, 5, 0, 0], results.Select(r => r.Answered));
         Assert.All(results, r => Assert.Equal(5, r.Asked));
-        Assert.True(results[1].MedianMs >= 60);
+        Assert.True(results[1].MedianMs >= 50); // the 60 ms delay runs on a coarse clock that may end it a few ms early
         Assert.Equal([null, null], results.Skip(2).Select(r => r.MedianMs));
         Assert.Equal([false, true, false, false], results.Select(r => r.IsCurrent));
     }
