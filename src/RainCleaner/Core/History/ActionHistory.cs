@@ -307,7 +307,7 @@ public sealed class ActionHistory
         // The window is counted from the appended entry's month, not from today. 1 - 12 = -11: for
         // an entry in month 5, the cutoff is month 6 of the year before. That month through month
         // 5 are kept, twelve files, and anything earlier goes.
-        var cutoff = string.Create(CultureInfo.InvariantCulture, $"{now.AddMonths(1 - MonthsKept):yyyy-MM}.jsonl");
+        var cutoff = Path.GetFileName(FileFor(now.AddMonths(1 - MonthsKept)));
         foreach (var path in System.IO.Directory.EnumerateFiles(_directory, "????-??.jsonl"))
         {
             // Ordinal comparison orders these names by time because the year has four digits and
