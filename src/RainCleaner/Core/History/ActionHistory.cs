@@ -302,12 +302,12 @@ public sealed class ActionHistory
     /// Ages out what fell away. Called after every append; deletes every month file
     /// older than the kept window.
     /// </summary>
-    private void Prune(DateTimeOffset now)
+    private void Prune(DateTimeOffset when)
     {
         // The window is counted from the appended entry's month, not from today. 1 - 12 = -11: for
         // an entry in month 5, the cutoff is month 6 of the year before. That month through month
         // 5 are kept, twelve files, and anything earlier goes.
-        var cutoff = Path.GetFileName(FileFor(now.AddMonths(1 - MonthsKept)));
+        var cutoff = Path.GetFileName(FileFor(when.AddMonths(1 - MonthsKept)));
         foreach (var path in System.IO.Directory.EnumerateFiles(_directory, "????-??.jsonl"))
         {
             // Ordinal comparison orders these names by time because the year has four digits and
