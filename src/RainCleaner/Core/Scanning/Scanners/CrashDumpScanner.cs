@@ -78,8 +78,8 @@ public sealed class CrashDumpScanner : IScanner
 
         string reports = Path.Combine(common, "Microsoft", "Windows", "WER", "ReportArchive");
         // Archived error reports are counted at top level, so each report folder is one item.
-        var (dumps, reportBytes, reportCount) = FolderContents.Measure(reports, context.Cancellation);
-        targets.AddRange(dumps);
+        var (archivedReports, reportBytes, reportCount) = FolderContents.Measure(reports, context.Cancellation);
+        targets.AddRange(archivedReports);
         bytes += reportBytes;
         count += reportCount;
 
