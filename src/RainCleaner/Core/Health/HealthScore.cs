@@ -31,10 +31,10 @@ public static class HealthScore
             // Three points per update, capped at 15, so five or more updates cost the same.
             if (updates > 0) issues.Add(new HealthIssue(HealthIssueKind.DriverUpdates, Math.Min(updates * 3, 15), updates));
         }
-        if (i.DevicesWithoutDriver is { } drivers)
+        if (i.DevicesWithoutDriver is { } devices)
         {
             measured++;
-            if (drivers > 0) issues.Add(new HealthIssue(HealthIssueKind.DevicesWithoutDriver, Math.Min(drivers * 5, 15), drivers));
+            if (devices > 0) issues.Add(new HealthIssue(HealthIssueKind.DevicesWithoutDriver, Math.Min(devices * 5, 15), devices));
         }
         if (i.StartupCandidates is { } startup)
         {
