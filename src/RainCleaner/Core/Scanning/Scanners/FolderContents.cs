@@ -61,7 +61,7 @@ internal static class FolderContents
 
                 targets.Add(new ScanTarget(path, size, isDirectory));
                 bytes += size;
-                count += isDirectory ? 1 : 1;
+                count++;
             }
             catch (FileNotFoundException) { }    // changed under us between enumerate and stat
             catch (DirectoryNotFoundException) { }
