@@ -47,11 +47,11 @@ public static class VendorPages
         var maker = (m.Manufacturer ?? "").ToLowerInvariant();
 
         var board = (m.BoardId ?? "").Trim();
-        var week = (m.Model ?? "").Trim();
+        var model = (m.Model ?? "").Trim();
         // Prefer the board id unless it is blank, three characters or fewer, or the placeholder
         // "Base Board". Otherwise use the Model string.
         string name = !string.IsNullOrWhiteSpace(board) && board.Length > 3
-                      && !board.Equals("Base Board", StringComparison.OrdinalIgnoreCase) ? board : week;
+                      && !board.Equals("Base Board", StringComparison.OrdinalIgnoreCase) ? board : model;
         if (name.Length == 0) return null;
 
         // Makers are matched by substring and the first hit returns, so the order of these checks
@@ -74,21 +74,21 @@ public static class VendorPages
         // From here on the pages are per-vendor rather than per-board, and the title always uses
         // the Model string, even when a board id was chosen.
         if (maker.Contains("acer"))
-            return new VendorPage("Acer — " + week, "Official Acer drivers and manuals", "https://www.acer.com/support/drivers-and-manuals");
+            return new VendorPage("Acer — " + model, "Official Acer drivers and manuals", "https://www.acer.com/support/drivers-and-manuals");
         if (maker.Contains("samsung"))
-            return new VendorPage("Samsung — " + week, "Official Samsung PC support", "https://www.samsung.com/support/");
+            return new VendorPage("Samsung — " + model, "Official Samsung PC support", "https://www.samsung.com/support/");
         if (maker.Contains("toshiba") || maker.Contains("dynabook"))
-            return new VendorPage("Dynabook / Toshiba — " + week, "Official Dynabook (Toshiba) support", "https://support.dynabook.com/");
+            return new VendorPage("Dynabook / Toshiba — " + model, "Official Dynabook (Toshiba) support", "https://support.dynabook.com/");
         if (maker.Contains("fujitsu"))
-            return new VendorPage("Fujitsu — " + week, "Official Fujitsu support", "https://support.ts.fujitsu.com/");
+            return new VendorPage("Fujitsu — " + model, "Official Fujitsu support", "https://support.ts.fujitsu.com/");
         if (maker.Contains("microsoft"))
-            return new VendorPage("Microsoft Surface — " + week, "Official Surface drivers and firmware", "https://support.microsoft.com/surface/download-drivers-and-firmware-for-surface-09bb2e09-2a4b-cb69-0951-078a7739e120");
+            return new VendorPage("Microsoft Surface — " + model, "Official Surface drivers and firmware", "https://support.microsoft.com/surface/download-drivers-and-firmware-for-surface-09bb2e09-2a4b-cb69-0951-078a7739e120");
         if (maker.Contains("sony") || maker.Contains("vaio"))
-            return new VendorPage("VAIO / Sony — " + week, "Official VAIO support", "https://us.vaio.com/support/");
+            return new VendorPage("VAIO / Sony — " + model, "Official VAIO support", "https://us.vaio.com/support/");
         if (maker.Contains("medion"))
-            return new VendorPage("Medion — " + week, "Official Medion service", "https://www.medion.com/en/service/start/");
+            return new VendorPage("Medion — " + model, "Official Medion service", "https://www.medion.com/en/service/start/");
         if (maker.Contains("packard") || maker.Contains("emachines") || maker.Contains("gateway"))
-            return new VendorPage("Acer group — " + week, "Official Acer drivers and manuals", "https://www.acer.com/support/drivers-and-manuals");
+            return new VendorPage("Acer group — " + model, "Official Acer drivers and manuals", "https://www.acer.com/support/drivers-and-manuals");
 
         // Makers not listed above get no page at all.
         return null;
