@@ -14,8 +14,8 @@ public sealed class DellProvider : IOemProvider
 
     public async Task<IReadOnlyList<OemPack>> FindAsync(MachineInfo m, CancellationToken ct = default)
     {
-        var cab = await CatalogCache.GetAsync(CatalogCab, "dell.xml", cab: true, ct);
-        return Parse(XDocument.Load(cab), m);
+        var path = await CatalogCache.GetAsync(CatalogCab, "dell.xml", cab: true, ct);
+        return Parse(XDocument.Load(path), m);
     }
 
     // Offline-testable. A pack without a SHA256 hash falls back to its MD5 hash.

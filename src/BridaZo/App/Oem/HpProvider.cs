@@ -15,9 +15,9 @@ public sealed class HpProvider : IOemProvider
 
     public async Task<IReadOnlyList<OemPack>> FindAsync(MachineInfo m, CancellationToken ct = default)
     {
-        var cab = await CatalogCache.GetAsync("https://ftp.hp.com/pub/caps-softpaq/cmit/HPClientDriverPackCatalog.cab",
-                                              "hp.xml", true, ct);
-        return Parse(XDocument.Load(cab), m);
+        var path = await CatalogCache.GetAsync("https://ftp.hp.com/pub/caps-softpaq/cmit/HPClientDriverPackCatalog.cab",
+                                               "hp.xml", true, ct);
+        return Parse(XDocument.Load(path), m);
     }
 
     public static IReadOnlyList<OemPack> Parse(XDocument doc, MachineInfo m)
