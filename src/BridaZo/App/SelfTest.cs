@@ -61,8 +61,8 @@ internal static class SelfTest
         T("Health: clean PC = 100", BridaZo.App.Tools.Health.Compute(50, 0, 0, 0, false).Score == 100);
         T("Health: 3 problems + generic display = 60", BridaZo.App.Tools.Health.Compute(50, 0, 0, 3, true).Score == 60);
         T("Health: never below 0", BridaZo.App.Tools.Health.Compute(500, 500, 500, 500, true).Score >= 0);
-        T("Explain: code 43 is not promised as fixable", BridaZo.App.Tools.Pnp.Explain(43).Item2.Contains("hardware"));
-        T("Explain: unknown code still returns actions", BridaZo.App.Tools.Pnp.Explain(999).Item3.Length > 0);
+        T("Explain: code 43 is not promised as fixable", BridaZo.App.Tools.Pnp.Explain(43).Text.Contains("hardware"));
+        T("Explain: unknown code still returns actions", BridaZo.App.Tools.Pnp.Explain(999).Actions.Length > 0);
 
         // Safe cleanup: keep the newest copy, and never one a device is using
         var packs = new[] {
@@ -123,15 +123,15 @@ internal static class SelfTest
         var bl = BlocklistData.Current;
         T("Blocklists load (Microsoft + LOLDrivers)", bl.Count > 1500 && bl.Sources.Count == 2);
         T("Blocklist: Microsoft Authenticode hash matches exactly",
-            bl.Match(null, "3bc0cec99dce687304dad8f7a6daf772e695cbd0169d346d03ae12500361a1e8", "x.sys", "1.0").Item1
+            bl.Match(null, "3bc0cec99dce687304dad8f7a6daf772e695cbd0169d346d03ae12500361a1e8", "x.sys", "1.0").Level
                 == "KnownVulnerable");
         T("Blocklist: an unknown hash is NoMatch, never 'safe'",
-            bl.Match("a".PadRight(64, 'a'), "b".PadRight(64, 'b'), "x.sys", "1.0").Item1 == "NoMatch");
+            bl.Match("a".PadRight(64, 'a'), "b".PadRight(64, 'b'), "x.sys", "1.0").Level == "NoMatch");
         T("Blocklist: Microsoft name+version rule respects the version range",
-            bl.Match(null, null, "kprocesshacker.sys", "2.0.0.0").Item1 == "KnownVulnerable"
-            && bl.Match(null, null, "kprocesshacker.sys", "4.0.0.0").Item1 == "NoMatch");
+            bl.Match(null, null, "kprocesshacker.sys", "2.0.0.0").Level == "KnownVulnerable"
+            && bl.Match(null, null, "kprocesshacker.sys", "4.0.0.0").Level == "NoMatch");
         T("Blocklist: a file name alone never matches a hash rule",
-            bl.Match(null, null, "asio32.sys", "1.0").Item1 == "NoMatch");   // the name sits only in a hash rule
+            bl.Match(null, null, "asio32.sys", "1.0").Level == "NoMatch");   // the name sits only in a hash rule
 
         // netsh lines read without the literal phrase, so one changed wording
         // cannot turn 'supported' into 'unavailable' in another language.
@@ -256,8 +256,8 @@ internal static class SelfTest
             taskXml.Contains("LeastPrivilege") && taskXml.Contains("InteractiveToken") && taskXml.Contains("<WakeToRun>false</WakeToRun>")
             && taskXml.Contains("Rain &amp; Driver") && taskXml.Contains("<Arguments>scheduled-scan</Arguments>")
             && !taskXml.Contains("HIGHEST", StringComparison.OrdinalIgnoreCase));
-        T("Weekly task: a network path is refused", !BridaZo.App.Tools.ScheduledScan.PathAllowed(@"\\server\share\BridaZo.exe").Item1
-            && !BridaZo.App.Tools.ScheduledScan.PathAllowed("BridaZo.exe").Item1);
+        T("Weekly task: a network path is refused", !BridaZo.App.Tools.ScheduledScan.PathAllowed(@"\\server\share\BridaZo.exe").ok
+            && !BridaZo.App.Tools.ScheduledScan.PathAllowed("BridaZo.exe").ok);
         // Fingerprint-only change: definitions differ, so say so rather than
         // accusing a driver that never changed.
         var fd0 = new BridaZo.App.Tools.ScanSnapshot { Definitions = "A 1" };

@@ -176,6 +176,6 @@ public static class DriverUpdater
         // Single quotes are doubled and double quotes removed so the drive path cannot break out
         // of the PowerShell command; exit code 0 within two minutes counts as success.
         return Pnp.Run(Pnp.PowerShell(),
-            "-NoProfile -NonInteractive -Command \"Enable-ComputerRestore -Drive '" + root.Replace("'", "''").Replace("\"", "") + "'\"", 120000).Item1 == 0;
+            "-NoProfile -NonInteractive -Command \"Enable-ComputerRestore -Drive '" + root.Replace("'", "''").Replace("\"", "") + "'\"", 120000).Code == 0;
     }
 }

@@ -30,7 +30,7 @@ public static class NvidiaProvider
     }
 
     // (name, value) pairs from NVIDIA's lookup XML
-    static List<(string, string)> Values(string xml) =>
+    static List<(string Name, string Value)> Values(string xml) =>
         Regex.Matches(xml, @"<Name>(.*?)</Name>\s*<Value>(\d+)</Value>", RegexOptions.Singleline)
              .Select(m => (WebUtility.HtmlDecode(m.Groups[1].Value.Trim()), m.Groups[2].Value)).ToList();
 
@@ -67,12 +67,12 @@ public static class NvidiaProvider
                 {
                     try
                     {
-                        var json = await Http.GetStringAsync($"{Api}?TypeID=3&ParentID={s.Item2}", ct);
+                        var json = await Http.GetStringAsync($"{Api}?TypeID=3&ParentID={s.Value}", ct);
                         var items = Values(json);
                         // The family tasks run at the same time, so every add to the shared list
                         // goes through this lock.
                         lock (all)
-                            foreach (var it in items) all.Add(new Prod(it.Item1, int.Parse(s.Item2), int.Parse(it.Item2)));
+                            foreach (var it in items) all.Add(new Prod(it.Name, int.Parse(s.Value), int.Parse(it.Value)));
                         return;
                     }
                     catch { await Task.Delay(400 * (attempt + 1), ct); }
