@@ -8,13 +8,12 @@ internal static class Net
     /// <summary>Shared HttpClient that negotiates TLS 1.2/1.3 with the given timeout.</summary>
     public static HttpClient Client(TimeSpan timeout)
     {
-        var h = new HttpClient(new SocketsHttpHandler
+        return new HttpClient(new SocketsHttpHandler
         {
             SslOptions = { EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13 },
         })
         {
             Timeout = timeout,
         };
-        return h;
     }
 }

@@ -46,8 +46,7 @@ public static class DriverUpdater
         var backupOk = await Task.Run(() => Pnp.Drivers(), ct) is var all && all.Any(d => d.InfName.StartsWith("oem", StringComparison.OrdinalIgnoreCase));
         if (backupOk)
         {
-            var x = await Task.Run(() => Pnp.ExportDrivers(folder), ct);
-            backupOk = x.Item1;
+            backupOk = (await Task.Run(() => Pnp.ExportDrivers(folder), ct)).ok;
         }
         // Either safeguard alone is enough to go on; only when both are missing is the job
         // refused, and the restore point's reason is passed on.
