@@ -26,13 +26,13 @@ public static class OemInstaller
     {
         // A machine-wide named mutex lets only one install run at a time, even across sessions.
         // WaitOne(0) does not wait; it fails at once if the mutex is held.
-        using var driveLock = new System.Threading.Mutex(false, @"Global\BridaZo.DriverInstall");
+        using var installLock = new System.Threading.Mutex(false, @"Global\BridaZo.DriverInstall");
         bool locked;
-        try { locked = driveLock.WaitOne(0); }
+        try { locked = installLock.WaitOne(0); }
         catch (System.Threading.AbandonedMutexException) { locked = true; }
         if (!locked) return (false, "Another BridaZo install is already running. Wait for it to finish.");
         try { return await InstallCoreAsync(pack, status, progress, ct); }
-        finally { try { driveLock.ReleaseMutex(); } catch { } }
+        finally { try { installLock.ReleaseMutex(); } catch { } }
     }
 
     private static async Task<(bool ok, string message)> InstallCoreAsync(OemPack pack, Action<string> status, Action<double> progress, CancellationToken ct)
