@@ -40,17 +40,17 @@ internal static class CatalogCache
         string keep;
         if (cab)
         {
-            var ex = Path.Combine(Dir, "x_" + uniq);
-            Directory.CreateDirectory(ex);
+            var extractDir = Path.Combine(Dir, "x_" + uniq);
+            Directory.CreateDirectory(extractDir);
             // The exit code is not looked at. Extraction counts as done only if an XML file turns
             // up, and only the first one found is kept.
-            Run("extrac32.exe", $"/Y /E /L \"{ex}\" \"{tmp}\"");
-            var found = Directory.GetFiles(ex, "*.xml", SearchOption.AllDirectories).FirstOrDefault()
+            Run("extrac32.exe", $"/Y /E /L \"{extractDir}\" \"{tmp}\"");
+            var found = Directory.GetFiles(extractDir, "*.xml", SearchOption.AllDirectories).FirstOrDefault()
                 ?? throw new InvalidOperationException("Catalog could not be opened.");
             keep = Path.Combine(Dir, fileName + "." + uniq + ".xml");
             File.Copy(found, keep, true);
             File.Delete(tmp);
-            Directory.Delete(ex, true);
+            Directory.Delete(extractDir, true);
         }
         else keep = tmp;
         // The cached file is replaced in one move after the new copy is complete. A failed
