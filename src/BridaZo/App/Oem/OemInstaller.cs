@@ -165,14 +165,14 @@ public static class OemInstaller
             started = true;
             BridaZo.App.Tools.Watchdog.Arm(pack.Title, Path.Combine(dir, "backup"));
             // Folder install: Windows decides per device — re-installing what is already current is refused by Windows, not by us.
-            int code2 = await Task.Run(() => Pnp.AddDriversFolder(extracted), ct);
+            int installCode = await Task.Run(() => Pnp.AddDriversFolder(extracted), ct);
             // Cleanup failures are ignored, so they cannot change the result that was already
             // reached.
             try { Directory.Delete(extracted, true); File.Delete(file); } catch { }
             // Also treated as success: 259 and 3010. A 3010 adds a restart request to the message.
-            return code2 is (0 or 259 or 3010)
-                ? (true, $"The driver package was added and Windows installed it where it is the best match — Windows decides per device, so some devices may keep their current driver." + (code2 == 3010 ? " Restart the PC to finish." : "") + " " + rp.Message + " A copy of the old drivers was saved first.")
-                : (false, $"Windows reported an error while installing (code {code2}). Your restore point is ready if you need it.");
+            return installCode is (0 or 259 or 3010)
+                ? (true, $"The driver package was added and Windows installed it where it is the best match — Windows decides per device, so some devices may keep their current driver." + (installCode == 3010 ? " Restart the PC to finish." : "") + " " + rp.Message + " A copy of the old drivers was saved first.")
+                : (false, $"Windows reported an error while installing (code {installCode}). Your restore point is ready if you need it.");
         }
         catch (OperationCanceledException) { return (false, started ? "Cancelled after the installation had started, so some driver changes may already have been applied." : "Cancelled. Nothing was installed."); }
         catch (Exception ex) { return (false, "Something went wrong: " + ex.Message + (started ? " Some driver changes may already have been applied." : " Nothing was installed.")); }
