@@ -5,7 +5,7 @@ namespace BridaZo.App;
 
 internal static class Net
 {
-    /// <summary>Shared HttpClient that negotiates TLS 1.2/1.3 with the given timeout.</summary>
+    /// <summary>A new HttpClient that negotiates TLS 1.2/1.3 with the given timeout.</summary>
     public static HttpClient Client(TimeSpan timeout)
     {
         return new HttpClient(new SocketsHttpHandler

@@ -6,7 +6,7 @@ using BridaZo.App.Oem;
 namespace BridaZo.App.Engine;
 
 /// <summary>
-/// The whole job of Drive Updates in one place:
+/// The whole job of driver updates in one place:
 /// find out what is installed, ask what is available, and hand back one list.
 /// </summary>
 public static class DriverScan
