@@ -314,43 +314,43 @@ internal static class SelfTest
             .Rows.All(x => x.PassportState == "None"));
 
         // ----- Issue Explainer (local only, no AI) -----
-        static DeviceFacts XF(int code, string cls = "Net", Tri signed = Tri.Yes, Tri hvci = Tri.No, Tri sb2 = Tri.No, bool excl = false, string date = "")
+        static DeviceFacts Facts(int code, string cls = "Net", Tri signed = Tri.Yes, Tri hvci = Tri.No, Tri sb2 = Tri.No, bool excl = false, string date = "")
             => new("Dev", cls, code, signed, "1.0", date, hvci, sb2, excl, 26100);
-        var e1 = BridaZo.App.Tools.Explainer.Explain(XF(39, "Net", Tri.No, Tri.Yes, Tri.No));
+        var e1 = BridaZo.App.Tools.Explainer.Explain(Facts(39, "Net", Tri.No, Tri.Yes, Tri.No));
         T("Explain: code 52 never makes Secure Boot the cause",
-            BridaZo.App.Tools.Explainer.Explain(XF(52, "Net", Tri.No, Tri.No, Tri.Yes)) is var x52
+            BridaZo.App.Tools.Explainer.Explain(Facts(52, "Net", Tri.No, Tri.No, Tri.Yes)) is var x52
             && x52 != null && x52.Count == 1 && x52[0].Text.Contains("Code 52") && x52[0].Text.Contains("alone does not show")
             && !x52[0].Text.ToLowerInvariant().Contains("may be blocking"));
         T("Explain: code 39 + unsigned driver + Memory Integrity on says 'can be related' and never 'caused'",
             e1.Count == 1 && e1[0].Text.Contains("can be related") && e1[0].Text.Contains("cannot prove") && e1[0].Basis.Contains("Memory Integrity Yes"));
         // Deterministic: the same facts must always give the same words.
         T("Explain: the same facts always give the same words",
-            string.Join("|", BridaZo.App.Tools.Explainer.Explain(XF(39, "Net", Tri.No, Tri.Yes, Tri.No)).Select(x => x.Text))
+            string.Join("|", BridaZo.App.Tools.Explainer.Explain(Facts(39, "Net", Tri.No, Tri.Yes, Tri.No)).Select(x => x.Text))
             == string.Join("|", e1.Select(x => x.Text)));
         T("Explain: unknown facts add nothing (signature Unknown + Memory Integrity Unknown = no HVCI sentence)",
-            BridaZo.App.Tools.Explainer.Explain(XF(39, "Net", Tri.Unknown, Tri.Unknown)).Count == 0);
-        var e4 = BridaZo.App.Tools.Explainer.Explain(XF(28, "NET", Tri.Unknown, Tri.Unknown, Tri.Unknown, true));
+            BridaZo.App.Tools.Explainer.Explain(Facts(39, "Net", Tri.Unknown, Tri.Unknown)).Count == 0);
+        var e4 = BridaZo.App.Tools.Explainer.Explain(Facts(28, "NET", Tri.Unknown, Tri.Unknown, Tri.Unknown, true));
         T("Explain: code 28 on a network adapter with a drivers-excluded policy gives both sentences, each with its basis",
             e4.Count == 2 && e4.All(x => x.Basis.Length > 0));
         T("Explain: no problem = no explanation; an old driver is called old, not wrong",
-            BridaZo.App.Tools.Explainer.Explain(XF(0)).Count == 0
-            && BridaZo.App.Tools.Explainer.Explain(XF(10, "Media", Tri.Yes, Tri.No, Tri.No, false, "2015-01-01")).Any(x => x.Rule == "old-driver" && x.Text.Contains("Age alone is not a fault")));
+            BridaZo.App.Tools.Explainer.Explain(Facts(0)).Count == 0
+            && BridaZo.App.Tools.Explainer.Explain(Facts(10, "Media", Tri.Yes, Tri.No, Tri.No, false, "2015-01-01")).Any(x => x.Rule == "old-driver" && x.Text.Contains("Age alone is not a fault")));
         // Escalation: no sentence promises a fix or offers a cure.
         T("Explain: no sentence promises a fix or makes an install choice",
-            BridaZo.App.Tools.Explainer.Explain(XF(43, "Display", Tri.No, Tri.Yes, Tri.Yes, true, "2015-01-01"))
+            BridaZo.App.Tools.Explainer.Explain(Facts(43, "Display", Tri.No, Tri.Yes, Tri.Yes, true, "2015-01-01"))
                 .All(x => !Regex.IsMatch(x.Text, "will fix|install this|download this|guarantee", RegexOptions.IgnoreCase)));
 
         // ----- ARM64 / architecture awareness -----
-        static string InfB(string decos) =>
+        static string InfDecorated(string decos) =>
             "[Version]\nSignature=\"$WINDOWS NT$\"\n[Manufacturer]\n%Mfg% = Models" + decos + "\n[Models.NTamd64]\n; ...";
         T("Arch: ARM64 Windows + an INF decorated only NTamd64 = not applicable",
-            BridaZo.App.Tools.Arch.InfApplicable(InfB(", NTamd64"), "arm64") == Tri.No);
+            BridaZo.App.Tools.Arch.InfApplicable(InfDecorated(", NTamd64"), "arm64") == Tri.No);
         T("Arch: ARM64 Windows + an INF decorated NTarm64 = applicable",
-            BridaZo.App.Tools.Arch.InfApplicable(InfB(", NTarm64"), "arm64") == Tri.Yes
-            && BridaZo.App.Tools.Arch.InfApplicable(InfB(", NTamd64, NTarm64"), "arm64") == Tri.Yes);
+            BridaZo.App.Tools.Arch.InfApplicable(InfDecorated(", NTarm64"), "arm64") == Tri.Yes
+            && BridaZo.App.Tools.Arch.InfApplicable(InfDecorated(", NTamd64, NTarm64"), "arm64") == Tri.Yes);
         T("Arch: x64 Windows + an INF only for NTarm64 = not applicable; x86 + NTamd64 = not applicable",
-            BridaZo.App.Tools.Arch.InfApplicable(InfB(", NTarm64"), "x64") == Tri.No
-            && BridaZo.App.Tools.Arch.InfApplicable(InfB(", NTamd64"), "x86") == Tri.No);
+            BridaZo.App.Tools.Arch.InfApplicable(InfDecorated(", NTarm64"), "x64") == Tri.No
+            && BridaZo.App.Tools.Arch.InfApplicable(InfDecorated(", NTamd64"), "x86") == Tri.No);
         T("Arch: an undecorated INF is never taken as 'fits ARM64'", BridaZo.App.Tools.Arch.InfApplicable("[Manufacturer]\n%Mfg% = Models\n[Models]\n", "arm64") == Tri.Unknown
             && BridaZo.App.Tools.Arch.InfApplicable("", "x64") == Tri.Unknown);
         // PE machine types the app tells apart; arm64/x64 files have exactly
