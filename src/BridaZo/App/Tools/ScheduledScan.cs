@@ -60,7 +60,7 @@ public static class ScheduledScan
         var alerts = new List<ScanAlert>();
         // An empty Definitions on the old snapshot means it carries no definitions name, so no
         // "definitions changed" note can be based on it.
-        bool gaveUnderNewDefinitions = old.Definitions.Length > 0 && old.Definitions != now.Definitions;
+        bool definitionsChanged = old.Definitions.Length > 0 && old.Definitions != now.Definitions;
 
         // Except compares whole keys and drops duplicates. The key includes the device name, so a
         // renamed device with the same problem counts as new.
@@ -75,7 +75,7 @@ public static class ScheduledScan
         // The key is hash|verdict, so the same file moving from one verdict to the other is
         // reported again.
         foreach (var s in now.Flagged.Except(old.Flagged))
-            alerts.Add(new("Flagged", $"A currently installed driver file is matched by BridaZo's current security definitions (SHA-256 {s.Split('|')[0]}).{(gaveUnderNewDefinitions ? " The security definitions were updated since the last check, so the file itself may not be new." : "")}"));
+            alerts.Add(new("Flagged", $"A currently installed driver file is matched by BridaZo's current security definitions (SHA-256 {s.Split('|')[0]}).{(definitionsChanged ? " The security definitions were updated since the last check, so the file itself may not be new." : "")}"));
 
         // Only a drop from Embedded or Catalog to Unsigned is reported. A driver that first
         // appears unsigned, or that has disappeared since the last run, raises nothing here.
