@@ -122,7 +122,7 @@ public static class Watchdog
 
         var added = new List<string>();
         int restored = 0;
-        var devByInstance = Pnp.Drivers()
+        var driverByInstance = Pnp.Drivers()
             .GroupBy(d => d.InstanceId)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         foreach (var f in safeList)
@@ -140,7 +140,7 @@ public static class Watchdog
             var (rc, _) = Pnp.Run("pnputil.exe", $"/add-driver \"{backupInf}\"", 600000);
             if (rc != 0 && rc != 3010) { added.Add(f.Device + ": the old package could not be staged"); continue; }
             // Remove the third-party copy that replaced it.
-            if (devByInstance.TryGetValue(f.InstanceId, out var current)
+            if (driverByInstance.TryGetValue(f.InstanceId, out var current)
                 && current.InfName.StartsWith("oem", StringComparison.OrdinalIgnoreCase)
                 && !rec.InfsBefore.Contains(current.InfName, StringComparer.OrdinalIgnoreCase))
                 Pnp.DeleteDriver(current.InfName);
