@@ -120,7 +120,7 @@ public static class Watchdog
         if (safeList.Count == 0)
             return (false, $"These devices ({string.Join(", ", unsafeList.Take(3).Select(m => m.Device))}) are network, storage or system devices, so they are not restored automatically — a wrong swap could cut the connection or stop the PC from starting. Use the restore point or the saved copy manually.");
 
-        var added = new List<string>();
+        var skipped = new List<string>();
         int restored = 0;
         var driverByInstance = Pnp.Drivers()
             .GroupBy(d => d.InstanceId)
@@ -130,15 +130,15 @@ public static class Watchdog
             if (!rec.PrevPackage.TryGetValue(f.InstanceId, out var dirName)
                 || !rec.PrevInf.TryGetValue(f.InstanceId, out var _))
             {
-                added.Add(f.Device + ": no earlier third-party package was recorded");
+                skipped.Add(f.Device + ": no earlier third-party package was recorded");
                 continue;
             }
             // FileRepository by folder name (see DriverStoreFolderOf)
             string backupInf = Directory.Exists(Path.Combine(rec.BackupFolder, dirName))
                 ? Directory.GetFiles(Path.Combine(rec.BackupFolder, dirName), "*.inf").FirstOrDefault() : null;
-            if (backupInf is null) { added.Add(f.Device + ": the old package is not in the saved copy"); continue; }
+            if (backupInf is null) { skipped.Add(f.Device + ": the old package is not in the saved copy"); continue; }
             var (rc, _) = Pnp.Run("pnputil.exe", $"/add-driver \"{backupInf}\"", 600000);
-            if (rc != 0 && rc != 3010) { added.Add(f.Device + ": the old package could not be staged"); continue; }
+            if (rc != 0 && rc != 3010) { skipped.Add(f.Device + ": the old package could not be staged"); continue; }
             // Remove the third-party copy that replaced it.
             if (driverByInstance.TryGetValue(f.InstanceId, out var current)
                 && current.InfName.StartsWith("oem", StringComparison.OrdinalIgnoreCase)
@@ -153,7 +153,7 @@ public static class Watchdog
         var still = Check(rec).Where(f => Pnp.IsSafeToRollBack(f.Class)).ToList(); // only the devices this action can actually move
         string note = unsafeList.Count > 0 ? $" Network/storage/system devices ({string.Join(", ", unsafeList.Take(2).Select(m => m.Device))}) were left alone on purpose." : "";
         if (still.Count > 0)
-            return (false, $"The previous package was restored for {restored} device(s), but Windows still reports a problem with {string.Join(", ", still.Take(2).Select(s => s.Device))}. Windows decides which matching driver ranks best, so it may have kept the newer one. Try Windows Update or the restore point.{note}" + (added.Count > 0 ? " " + string.Join("; ", added) : ""));
-        return (true, $"The previous drivers were put back for {restored} device(s). Restart the PC to finish.{note}" + (added.Count > 0 ? " " + string.Join("; ", added) : ""));
+            return (false, $"The previous package was restored for {restored} device(s), but Windows still reports a problem with {string.Join(", ", still.Take(2).Select(s => s.Device))}. Windows decides which matching driver ranks best, so it may have kept the newer one. Try Windows Update or the restore point.{note}" + (skipped.Count > 0 ? " " + string.Join("; ", skipped) : ""));
+        return (true, $"The previous drivers were put back for {restored} device(s). Restart the PC to finish.{note}" + (skipped.Count > 0 ? " " + string.Join("; ", skipped) : ""));
     }
 }
