@@ -21,7 +21,7 @@ public static class SecurityAudit
     /// <summary>
     /// Anything that is not a boxed bool, including null from a failed read, becomes Unknown.
     /// </summary>
-    static Tri B(object? o) => o is bool b ? (b ? Tri.Yes : Tri.No) : Tri.Unknown;
+    static Tri ToTri(object? o) => o is bool b ? (b ? Tri.Yes : Tri.No) : Tri.Unknown;
 
     static object? Reg(string key, string name)
     {
