@@ -147,7 +147,7 @@ public static class SecurityAudit
         catch { r.Skipped++; }
         int i = 0;
         // Sorting by path gives a stable report order regardless of WMI enumeration order.
-        foreach (var (name, path, state) in rows.OrderBy(r => r.Path, StringComparer.OrdinalIgnoreCase))
+        foreach (var (name, path, state) in rows.OrderBy(row => row.Path, StringComparer.OrdinalIgnoreCase))
         {
             // Progress fires on every 25th driver only, so a list of fewer than 25 reports no
             // count.
