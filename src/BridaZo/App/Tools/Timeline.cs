@@ -57,11 +57,11 @@ public static class Timeline
     {
         try
         {
-            // setupapi.dev.log guarda cada instalación como una sección:
+            // setupapi.dev.log keeps each installation as a section:
             //   >>> [Device Install (Hardware initiated) - PCI\VEN_...]
             //   >>> Section start 2026/07/22 14:31:09.345
-            // El camino «Import-DrvPkg» (destino de Windows Update) abre una subsección
-            // Driver Package Import bajo la de instalación.
+            // The Import-DrvPkg path (the one Windows Update takes) opens a Driver Package
+            // Import subsection inside the installation section.
             using var fs = new FileStream(InfLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             // The stream is opened with ReadWrite sharing so the log can be read while another
             // process has it open for writing.
