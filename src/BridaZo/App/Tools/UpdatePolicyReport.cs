@@ -39,9 +39,9 @@ public sealed class UpdatePolicyReport
     public string Source { get; set; } = "";
     /// <summary>Which policy branch decided Source.</summary>
     public string SourceDetail { get; set; } = "";
-    /// <summary>Raw DriversPolicy value ("0"/"1"/"2"/absent=0).</summary>
+    /// <summary>A sentence saying whether a policy excludes drivers from Windows Update.</summary>
     public string DriversPolicy { get; set; } = "";
-    /// <summary>DCU "Managed" setting ("true"/"false"/absent=false).</summary>
+    /// <summary>A sentence saying whether the PC is joined to a domain or enrolled in device management (MDM).</summary>
     public string Managed { get; set; } = "";
     /// <summary>
     /// Lists start empty rather than null, so readers can enumerate without checks.
