@@ -180,32 +180,32 @@ public static class Passport
     {
         // Refuses, before installing anything, to continue when the passport claims another Windows architecture or
         // its files do not match its own manifest.
-        var m0 = Load(folder);
-        if (m0 is null) return (false, "This folder has no BridaZo passport.");
+        var manifest = Load(folder);
+        if (manifest is null) return (false, "This folder has no BridaZo passport.");
         // This check works even on passports that have no Architecture record.
-        if (m0.Is64Bit != Environment.Is64BitOperatingSystem)
-            return (false, "This passport is from a " + (m0.Is64Bit ? "64" : "32") + "-bit Windows; drivers for the other kind cannot be used here.");
+        if (manifest.Is64Bit != Environment.Is64BitOperatingSystem)
+            return (false, "This passport is from a " + (manifest.Is64Bit ? "64" : "32") + "-bit Windows; drivers for the other kind cannot be used here.");
         // A passport made before this check existed has no record of its architecture; the per-file guard below
         // covers those drivers instead.
         var osArch = Arch.Os;
         // The architecture check is skipped when the passport records no OS architecture or when
         // this PC's reads "unknown".
-        if (m0.Architecture?.Os is { Length: > 0 } wantArch && osArch != "unknown" && !wantArch.Equals(osArch, StringComparison.OrdinalIgnoreCase))
+        if (manifest.Architecture?.Os is { Length: > 0 } wantArch && osArch != "unknown" && !wantArch.Equals(osArch, StringComparison.OrdinalIgnoreCase))
             return (false, $"This passport is from {wantArch} Windows and this PC runs {osArch}: its drivers cannot be used here. Nothing was installed.");
         // Every file is verified before any driver is installed, so a failed check leaves the PC
         // unchanged.
-        var (intact, why) = Verify(folder, m0);
+        var (intact, why) = Verify(folder, manifest);
         if (!intact) return (false, why + " Nothing was installed.");
         var root = Path.GetFullPath(folder);
         // The .inf of every driver package in the passport.
-        var infs = m0.Files.Select(f => Path.GetFullPath(Path.Combine(root, f.Path))).Where(p => p.EndsWith(".inf", StringComparison.OrdinalIgnoreCase)).ToList();
+        var infs = manifest.Files.Select(f => Path.GetFullPath(Path.Combine(root, f.Path))).Where(p => p.EndsWith(".inf", StringComparison.OrdinalIgnoreCase)).ToList();
         // A driver whose files already say they are for another Windows is refused here, before Windows is asked.
         var blocked = infs.Where(i => Arch.InfApplicableFile(i, osArch) == Tri.No).ToList();
         // Except also drops repeated paths, so each INF is tried once.
         infs = infs.Except(blocked).ToList();
         // The INF's folder name is matched against the recorded Package. No match gives an empty
         // class, which ranks last.
-        string ClassOf(string inf) { var pkg = Path.GetFileName(Path.GetDirectoryName(inf) ?? "") ?? ""; return m0.Drivers.FirstOrDefault(d => d.Package.Length > 0 && string.Equals(d.Package, pkg, StringComparison.OrdinalIgnoreCase))?.Class ?? ""; }
+        string ClassOf(string inf) { var pkg = Path.GetFileName(Path.GetDirectoryName(inf) ?? "") ?? ""; return manifest.Drivers.FirstOrDefault(d => d.Package.Length > 0 && string.Equals(d.Package, pkg, StringComparison.OrdinalIgnoreCase))?.Class ?? ""; }
         int added = 0, kept = 0, failed = 0; var failures = new List<string>();
         // OrderBy is stable, so INFs of the same rank keep their manifest order.
         foreach (var inf in infs.OrderBy(i => Rank(ClassOf(i))))
