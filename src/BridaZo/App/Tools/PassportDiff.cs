@@ -193,8 +193,8 @@ public sealed class PassportDiff
         foreach (var p in pa.Except(pb)) d.Items.Add(new DiffItem("ProblemCleared", p, "", "no longer reported"));
 
         // Compared only when both snapshots recorded an OS architecture.
-        if (a.Architecture is { Os.Length: > 0 } x1 && b.Architecture is { Os.Length: > 0 } x2 && !x1.Os.Equals(x2.Os, StringComparison.OrdinalIgnoreCase))
-            d.Items.Add(new DiffItem("PcChanged", "Windows architecture", "", x1.Os + " → " + x2.Os));
+        if (a.Architecture is { Os.Length: > 0 } archA && b.Architecture is { Os.Length: > 0 } archB && !archA.Os.Equals(archB.Os, StringComparison.OrdinalIgnoreCase))
+            d.Items.Add(new DiffItem("PcChanged", "Windows architecture", "", archA.Os + " → " + archB.Os));
         // Exact string comparison, so any change in the version text counts.
         if (a.Windows != b.Windows)
             d.Items.Add(new DiffItem("PcChanged", "Windows", "", a.Windows + " → " + b.Windows));
