@@ -14,12 +14,12 @@ public sealed class Part
     public string? Reading { get; init; }
     public string? NoteKey { get; init; }
     public bool IsWarning { get; init; }
-    /// <summary>Этикетка замера.</summary>
+    /// <summary>The reading's evidence label.</summary>
     public EvidenceTag? Evidence { get; init; }
 }
 
 /// <summary>
-/// Сводка надёжности диска, собранная из чтений SMART.
+/// A summary of a disk's reliability, gathered from its SMART readings.
 /// </summary>
 public sealed record DiskReliability(
     int? TemperatureC,
@@ -28,7 +28,7 @@ public sealed record DiskReliability(
     long? ReadErrorsTotal,
     long? WriteErrorsTotal)
 {
-    /// <summary>О диске на этой машине не удалось узнать ничего.</summary>
+    /// <summary>Nothing could be learned about the disk on this machine.</summary>
     public bool IsEmpty => TemperatureC is null && WearPercent is null && PowerOnHours is null
         && ReadErrorsTotal is null && WriteErrorsTotal is null;
 }

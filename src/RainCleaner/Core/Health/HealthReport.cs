@@ -10,7 +10,7 @@ public sealed record HealthInputs(
     int? DevicesWithoutDriver = null,
     int? StartupCandidates = null,
     bool? ProtectionOn = null,
-    int? WorstDriveHealth = null); // 0 — норма, 1 — внимание, 2 — плохо; null — не мерили
+    int? WorstDriveHealth = null); // 0 = fine, 1 = attention, 2 = bad; null = not measured
 
 
 public sealed record HealthReport(

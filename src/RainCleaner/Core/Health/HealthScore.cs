@@ -1,8 +1,8 @@
 namespace RainCleaner.Core.Health;
 
 /// <summary>
-/// Одна оценка 0–100 по свежим замерам системы. Учитываются только снятые замеры;
-/// сколько факторов измерено из общего числа, видно в отчёте.
+/// One score from 0 to 100 from fresh readings of the system. Only the readings taken count;
+/// the report shows how many factors of the total were measured.
 /// </summary>
 public static class HealthScore
 {
