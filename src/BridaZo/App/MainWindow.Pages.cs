@@ -32,7 +32,7 @@ public partial class MainWindow
     private static Visibility Vis(bool on) => on ? Visibility.Visible : Visibility.Collapsed;
 
     /// <summary>The Security page's line on the rollback file: when it was saved and what it holds.</summary>
-    private void ShowRollbackAvailability() => RollbackAvailability.Text = Passport.Load(folder) is { } m
+    private void ShowRollbackAvailability() => RollbackAvailability.Text = Passport.Load(RollbackFolder) is { } m
         ? $"Saved {m.Created[..Math.Min(10, m.Created.Length)]}: {m.Drivers.Count} third-party drivers." : "Not created yet";
 
     /// <summary>The pages ShowPage did not know, shown for their sidebar tag and filled as they open.</summary>
@@ -379,14 +379,14 @@ public partial class MainWindow
         _ = LoadRestoreStatAsync();
     }
 
-    /// <summary>Saves the rollback file afresh: a Passport of this PC's drivers in <see cref="folder"/>.</summary>
+    /// <summary>Saves the rollback file afresh: a Passport of this PC's drivers in <see cref="RollbackFolder"/>.</summary>
     private async void Security_CaptureRollback(object sender, RoutedEventArgs e)
     {
         if (_toolBusy || !EnsureAdmin()) return;
         try
         {
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
-            Directory.CreateDirectory(folder);
+            if (Directory.Exists(RollbackFolder)) Directory.Delete(RollbackFolder, true);
+            Directory.CreateDirectory(RollbackFolder);
         }
         catch (Exception ex) { RollbackStatus.Text = "Could not prepare the rollback folder: " + ex.Message; return; }
         RollbackStatus.Text = "";

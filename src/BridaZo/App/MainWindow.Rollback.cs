@@ -11,23 +11,23 @@ public partial class MainWindow : Window
     enum Mode { Idle, Scanning, Results, UpToDate, Updating, Done, Closed }
 
     /// <summary>The rollback file: the Passport the Security page saves before driver work and restores from.</summary>
-    string folder => System.IO.Path.Combine(Passport.DefaultRoot, "BridaZo-Rollback");
+    string RollbackFolder => System.IO.Path.Combine(Passport.DefaultRoot, "BridaZo-Rollback");
 
     async Task Passport_Click(object sender, RoutedEventArgs e)
     {
         // Passport and restore both read the scan folder, so they refuse to run until a scan has
         // created it.
-        if (!System.IO.Directory.Exists(folder)) { MsgBox.Show(this, "Run a scan first.", Title); return; }
+        if (!System.IO.Directory.Exists(RollbackFolder)) { MsgBox.Show(this, "Run a scan first.", Title); return; }
         var status = new TextBlock { Foreground = (Brush)FindResource("Green"), FontSize = 13,
             Margin = new Thickness(18, 0, 18, 14), Text = "Preparing your BridaZo bundle…" };
         RollbackResult.Child = status;
         // The progress callback runs on a worker thread, so each status update is marshalled back
         // to the UI thread through the Dispatcher.
-        var (ok, message, _) = await Task.Run(() => Passport.Create(folder, s => Dispatcher.Invoke(() => status.Text = s)));
+        var (ok, message, _) = await Task.Run(() => Passport.Create(RollbackFolder, s => Dispatcher.Invoke(() => status.Text = s)));
         // The folder path is shown only on success, where it says where the bundle was written.
-        var text = ok ? message + "\n" + folder : message;
+        var text = ok ? message + "\n" + RollbackFolder : message;
         status.Text = text;
-        HistoryLog.Add(ok ? "Passport created" : "Passport failed", message + " " + folder);
+        HistoryLog.Add(ok ? "Passport created" : "Passport failed", message + " " + RollbackFolder);
         MsgBox.Show(this, text, "BridaZo");
     }
 
@@ -43,7 +43,7 @@ public partial class MainWindow : Window
         // The path comes from the bundle step itself, so the message and history entry show it
         // even when creation fails.
         var (ok, message, path) = await Task.Run(() =>
-            RescueBundle.Create(folder, s => Dispatcher.Invoke(() => status.Text = s)));
+            RescueBundle.Create(RollbackFolder, s => Dispatcher.Invoke(() => status.Text = s)));
         HistoryLog.Add(ok ? "Rescue bundle created" : "Rescue bundle failed", message + " " + path);
         var text = message + "\n" + path;
         MsgBox.Show(this, text, "BridaZo");
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
 
     async Task Restore_Click(object sender, RoutedEventArgs e)
     {
-        if (!System.IO.Directory.Exists(folder)) { MsgBox.Show(this, "Save a rollback file first.", Title); return; }
+        if (!System.IO.Directory.Exists(RollbackFolder)) { MsgBox.Show(this, "Save a rollback file first.", Title); return; }
         var status = new TextBlock { Foreground = (Brush)FindResource("Amber"), FontSize = 13,
             Margin = new Thickness(18, 0, 18, 14), Text = "Creating a restore point…" };
         RollbackResult.Child = status;
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
             status.Text = "No restore point is available, so nothing was installed. " + rpMsg;
             return;
         }
-        var (ok, text) = await Task.Run(() => Passport.Restore(folder,
+        var (ok, text) = await Task.Run(() => Passport.Restore(RollbackFolder,
             s => Dispatcher.Invoke(() => status.Text = s)));
         status.Text = text;
         HistoryLog.Add(ok ? "Passport restored" : "Passport restore failed", text);
