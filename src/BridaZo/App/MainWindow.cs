@@ -268,7 +268,7 @@ public partial class MainWindow : Window
         });
         // The page is rebuilt so the new Passport appears in the saved list, and then the summary
         // is added below it.
-        if (done) BuildPassport2(text);
+        if (done) RebuildPassport(text);
     }
 
     private async void RescueCreate(TextBlock status)
@@ -290,10 +290,10 @@ public partial class MainWindow : Window
         });
         // An empty text means the bundle step failed or the dialog was not acknowledged, so the
         // page and status are left unchanged.
-        if (text.Length > 0) BuildPassport2(text);
+        if (text.Length > 0) RebuildPassport(text);
     }
 
-    private void BuildPassport2(string text)
+    private void RebuildPassport(string text)
     {
         ToolBody.Children.Clear();
         BuildPassport();
@@ -328,7 +328,7 @@ public partial class MainWindow : Window
             var t = $"Restore finished. {r.Message} A restore point was made first.\n\nIf a device misbehaves afterwards, the Data And Backup page can put the PC back to that restore point.";
             // The page is rebuilt inside the guarded body, so a restore that throws keeps its
             // error in the status text.
-            BuildPassport2(t);
+            RebuildPassport(t);
         });
     }
 
