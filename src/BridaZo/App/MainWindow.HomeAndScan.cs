@@ -99,15 +99,15 @@ public partial class MainWindow : Window
     {
         var m = Oem.MachineInfo.Detect();
         var ver = typeof(MainWindow).Assembly.GetName().Version?.ToString(3);
-        var cut = _all.Count(x => !x.Source.IsSigned);
-        var pit = _all.Count(x => x.Status == "Worth a look");
+        var unsigned = _all.Count(x => !x.Source.IsSigned);
+        var worthALook = _all.Count(x => x.Status == "Worth a look");
         // Only the first eight history entries go into the support text, so it stays short enough
         // to paste.
         var last = string.Join("\n", HistoryLog.Read().Take(8).Select(x => "  " + x.Time + " " + x.Action));
         var report = $"BridaZo {ver} ({(Environment.Is64BitProcess ? "64-bit" : "32-bit")} program, {(m.Is64Bit ? "64-bit" : "32-bit")} Windows)\n" +
                      $"Windows: {Environment.OSVersion.VersionString} · {m.OsLabel}\n" +
                      $"PC: {m.Manufacturer} {m.Model}\n" +
-                     $"Drivers scanned: {_all.Count} · unsigned: {cut} · worth a look: {pit}\n" +
+                     $"Drivers scanned: {_all.Count} · unsigned: {unsigned} · worth a look: {worthALook}\n" +
                      $"Administrator: {OemInstaller.IsAdministrator()} · Pro: {_license.Load().IsPro}\n" +
                      $"Last actions:\n{last}";
         // The clipboard can be held by another process and SetText then throws; the failure only
