@@ -216,7 +216,7 @@ public partial class MainWindow
         && (_deviceShow == 0 || (_deviceShow == 2) == (r.Status == "Worth a look"
             || _items.Any(i => i.InstanceId.Equals(r.Source.DeviceId, StringComparison.OrdinalIgnoreCase))));
 
-    private void SettingsFilter_Changed(object sender, SelectionChangedEventArgs e) => ApplyFilter();
+    private void DeviceVendorFilter_Changed(object sender, SelectionChangedEventArgs e) => ApplyFilter();
 
     private void DeviceFilter_Checked(object sender, RoutedEventArgs e)
     {
