@@ -83,7 +83,7 @@ public partial class MainWindow : Window
         WatchRollback.IsEnabled = false;
         // The button is disabled for the whole await so a second click cannot start a second
         // rollback.
-        await RunGuarded(Status, () => Rollback_Click(sender, e));
+        await RunGuarded(Status, () => RollBackWatchedUpdateAsync(sender, e));
         WatchRollback.IsEnabled = true;
     }
 

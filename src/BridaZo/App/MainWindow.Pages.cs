@@ -390,7 +390,7 @@ public partial class MainWindow
         }
         catch (Exception ex) { RollbackStatus.Text = "Could not prepare the rollback folder: " + ex.Message; return; }
         RollbackStatus.Text = "";
-        await RunGuarded(RollbackStatus, () => Passport_Click(sender, e));
+        await RunGuarded(RollbackStatus, () => CaptureRollbackAsync(sender, e));
         ShowRollbackAvailability();
     }
 
@@ -407,7 +407,7 @@ public partial class MainWindow
         if (!EnsureAdmin()) return;
         if (MsgBox.Show(this, "Restore the drivers saved in the rollback file? A restore point is created first.",
             "BridaZo", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
-        await RunGuarded(RollbackStatus, () => Restore_Click(sender, e));
+        await RunGuarded(RollbackStatus, () => ApplyRollbackAsync(sender, e));
     }
 
     private async void SetupSecurity_Refresh(object sender, RoutedEventArgs e)

@@ -13,7 +13,7 @@ public partial class MainWindow : Window
     /// <summary>The rollback file: the Passport the Security page saves before driver work and restores from.</summary>
     string RollbackFolder => System.IO.Path.Combine(Passport.DefaultRoot, "BridaZo-Rollback");
 
-    async Task Passport_Click(object sender, RoutedEventArgs e)
+    async Task CaptureRollbackAsync(object sender, RoutedEventArgs e)
     {
         // Passport and restore both read the scan folder, so they refuse to run until a scan has
         // created it.
@@ -49,7 +49,7 @@ public partial class MainWindow : Window
         MsgBox.Show(this, text, "BridaZo");
     }
 
-    async Task Restore_Click(object sender, RoutedEventArgs e)
+    async Task ApplyRollbackAsync(object sender, RoutedEventArgs e)
     {
         if (!System.IO.Directory.Exists(RollbackFolder)) { MsgBox.Show(this, "Save a rollback file first.", Title); return; }
         var status = new TextBlock { Foreground = (Brush)FindResource("Amber"), FontSize = 13,
@@ -71,7 +71,7 @@ public partial class MainWindow : Window
     }
 
     // ----- Watchdog -----
-    private async Task Rollback_Click(object? sender, RoutedEventArgs e)
+    private async Task RollBackWatchedUpdateAsync(object? sender, RoutedEventArgs e)
     {
         // Nothing to roll back when no recent update is being watched.
         var rec = Watchdog.Load();
