@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void WeeklyCheckToggle_OnTurnOn(TextBlock state, TextBlock status)
+    private void TurnWeeklyCheckOn(TextBlock state, TextBlock status)
     {
         string text = ScheduledScan.TurnOn().message;
         status.Text = text;
@@ -129,7 +129,7 @@ public partial class MainWindow : Window
         RefreshWeeklyCheckState(state);
     }
 
-    private void WeeklyCheckToggle_OnTurnOff(TextBlock state, TextBlock status)
+    private void TurnWeeklyCheckOff(TextBlock state, TextBlock status)
     {
         string text = ScheduledScan.TurnOff().message;
         status.Text = text;
@@ -137,7 +137,7 @@ public partial class MainWindow : Window
         RefreshWeeklyCheckState(state);
     }
 
-    private async void RunNow(TextBlock last, TextBlock status)
+    private async void RunWeeklyCheckNow(TextBlock last, TextBlock status)
     {
         // Returns silently while another tool is running, so a second click does not start an
         // overlapping scan.

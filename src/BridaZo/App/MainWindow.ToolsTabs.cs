@@ -252,9 +252,9 @@ public partial class MainWindow
         // follows Windows, even when enabling or disabling failed.
         void Refresh() => RefreshWeeklyCheckState(state);
         var row = new WrapPanel();
-        row.Children.Add(Btn("Turn on", () => WeeklyCheckToggle_OnTurnOn(state, status), primary: true));
-        row.Children.Add(Btn("Turn off", () => WeeklyCheckToggle_OnTurnOff(state, status)));
-        row.Children.Add(Btn("Run a check now", () => RunNow(lastText, status)));
+        row.Children.Add(Btn("Turn on", () => TurnWeeklyCheckOn(state, status), primary: true));
+        row.Children.Add(Btn("Turn off", () => TurnWeeklyCheckOff(state, status)));
+        row.Children.Add(Btn("Run a check now", () => RunWeeklyCheckNow(lastText, status)));
         col.Children.Add(row);
         Refresh();
         return Card(col);
