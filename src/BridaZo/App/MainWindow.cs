@@ -64,7 +64,7 @@ public partial class MainWindow : Window
                         evid.Children.Add(T(g.Text, 12, false, "TextBrush", new Thickness(0, 4, 0, 0)));
                         evid.Children.Add(T("Based on: " + g.Basis, 11, false, "SoftBrush", new Thickness(0, 1, 0, 0)));
                     }
-                    ((StackPanel)cp).Children.Insert(3, evid);
+                    cp.Children.Insert(3, evid);
                 }
                 list.Children.Add(card);
             }

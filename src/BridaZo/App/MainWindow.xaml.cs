@@ -272,7 +272,7 @@ public partial class MainWindow : Window
 
 	// Render helpers.
 
-	private static Brush Hex(string color) => (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
+	private static Brush Hex(string color) => new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
 
 	private TextBlock Colored(string text, string color, double size = 13, bool bold = true, Thickness? margin = null)
 	{
