@@ -104,7 +104,7 @@ internal static class Loc
             case ContentControl cc when cc.Content is string cs: Set(cs, v => cc.Content = v); break;
         }
         if (d is FrameworkElement fe && fe.ToolTip is string tip) Set(tip, v => fe.ToolTip = v);
-        if (d is Visual v3 || d is Visual3D)
+        if (d is Visual || d is Visual3D)
             for (int i = 0, n = VisualTreeHelper.GetChildrenCount(d); i < n; i++) Walk(VisualTreeHelper.GetChild(d, i));
         // Inline text lives in a logical tree the visual tree does not expose
         if (d is TextBlock tb2) foreach (Inline il in tb2.Inlines) Walk(il);

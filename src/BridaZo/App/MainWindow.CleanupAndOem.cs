@@ -347,8 +347,7 @@ public partial class MainWindow : Window
 
     private TextBlock T(string text, double size = 13, bool bold = false, string brush = "TextBrush", Thickness? margin = null)
     {
-        var tb = new TextBlock { Text = text, FontSize = size, FontWeight = bold ? FontWeights.Bold : FontWeights.Normal, Foreground = (Brush)FindResource(brush), TextWrapping = TextWrapping.Wrap, Margin = margin ?? new Thickness(0) };
-        return tb;
+        return new TextBlock { Text = text, FontSize = size, FontWeight = bold ? FontWeights.Bold : FontWeights.Normal, Foreground = (Brush)FindResource(brush), TextWrapping = TextWrapping.Wrap, Margin = margin ?? new Thickness(0) };
     }
 
     private Button Btn(string text, Action click, bool primary = false)

@@ -137,15 +137,11 @@ public partial class MainWindow
         // save and search on this page reports to it.
         ToolBody.Children.Add(status);
 
-        // These variables are assigned but never read later in this method.
-        UpdatePolicyReport? report = null;
-        FirmwareReport? fwr = null;
         try
         {
             // Each section runs in its own try block, so a failure reading the policy still lets
             // the firmware section load, and the same holds the other way round.
             var r = await Task.Run(UpdatePolicy.Read);
-            report = r;
             // Clearing the body removes the "Reading…" placeholder that was added before the
             // await.
             body.Children.Clear();
@@ -170,7 +166,6 @@ public partial class MainWindow
         try
         {
             var f = await Task.Run(Firmware.Read);
-            fwr = f;
             fwBody.Children.Clear();
             fwBody.Children.Add(Pair("Installed BIOS / UEFI", (f.Manufacturer.Length > 0 ? f.Manufacturer + " " : "") + (f.Version.Length > 0 ? f.Version : "—") + (f.Date.Length > 0 ? ", " + f.Date : "")));
             fwBody.Children.Add(Pair("Mode", f.Mode));

@@ -279,8 +279,7 @@ public partial class MainWindow : Window
         string text = "";
         await RunGuarded(status, async () =>
         {
-            Action<string> pr = x => Dispatcher.Invoke(() => status.Text = x + "…");
-            var (ok, message, path) = await System.Threading.Tasks.Task.Run(() => RescueBundle.Create(drive, pr));
+            var (ok, message, path) = await System.Threading.Tasks.Task.Run(() => RescueBundle.Create(drive, x => Dispatcher.Invoke(() => status.Text = x + "…")));
             if (!ok) { status.Text = message; return; }
             // The only button is OK. Any other result, such as closing the dialog, returns before
             // the summary text is set, so no rebuild happens.

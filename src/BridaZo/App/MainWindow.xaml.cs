@@ -152,9 +152,8 @@ public partial class MainWindow : Window
 				FontSize = 12,
 			};
 			// Each button's click handler asks its own chip text.
-			var captured = chip;
 			// A chip click while a question is running is dropped rather than queued.
-			button.Click += async (_, _) => { if (!_aiBusy) await AskAiAsync(captured); };
+			button.Click += async (_, _) => { if (!_aiBusy) await AskAiAsync(chip); };
 			AiChips.Children.Add(button);
 		}
 	}
