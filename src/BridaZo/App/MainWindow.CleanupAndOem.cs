@@ -135,11 +135,11 @@ public partial class MainWindow : Window
 
         var sample = new List<OldPackage>
         {
-            new($"oem41.inf", "nv_dispi.inf", "Display", "NVIDIA", "32.0.15.5612", "05/14/2024", "32.0.15.6094", "", 1_421_000_000),
-            new($"oem38.inf", "nv_dispi.inf", "Display", "NVIDIA", "31.0.15.3640", "06/30/2023", "32.0.15.6094", "", 1_203_000_000),
-            new($"oem22.inf", "iigd_dch.inf", "Display", "Intel Corporation", "31.0.101.4502", "08/02/2023", "31.0.101.5590", "", 688_000_000),
-            new($"oem17.inf", "hdxrt.inf", "MEDIA", "Realtek Semiconductor Corp.", "6.0.9239.1", "11/02/2022", "6.0.9773.1", "", 142_000_000),
-            new($"oem9.inf", "netwtw08.inf", "Net", "Intel", "23.20.0.4", "10/09/2023", "23.160.0.4", "", 61_000_000),
+            new("oem41.inf", "nv_dispi.inf", "Display", "NVIDIA", "32.0.15.5612", "05/14/2024", "32.0.15.6094", "", 1_421_000_000),
+            new("oem38.inf", "nv_dispi.inf", "Display", "NVIDIA", "31.0.15.3640", "06/30/2023", "32.0.15.6094", "", 1_203_000_000),
+            new("oem22.inf", "iigd_dch.inf", "Display", "Intel Corporation", "31.0.101.4502", "08/02/2023", "31.0.101.5590", "", 688_000_000),
+            new("oem17.inf", "hdxrt.inf", "MEDIA", "Realtek Semiconductor Corp.", "6.0.9239.1", "11/02/2022", "6.0.9773.1", "", 142_000_000),
+            new("oem9.inf", "netwtw08.inf", "Net", "Intel", "23.20.0.4", "10/09/2023", "23.160.0.4", "", 61_000_000),
         };
         RenderOld(body, sample);
         await Idle();

@@ -262,8 +262,8 @@ public partial class MainWindow : Window
             status.Text = m.Ok ? "" : m.Message;
             if (!m.Ok) return;
             text = $"Passport saved: {m.Manifest!.Drivers.Count} drivers, hardware list, checked list and checksums in {folder}.\n\n" +
-                   $"Graphics and maker control panels do not usually ship inside Windows driver packages, so Passport does not try to pick an installer for you. The PassportFlow-README.txt in that folder explains where to find the control panel (nowhere online has 200 control panels ready to download).\n\n" +
-                   $"Before a reinstall, copy that whole folder to a USB stick. After Windows is up, run Pro → Restore from Passport and point it at the folder.";
+                   "Graphics and maker control panels do not usually ship inside Windows driver packages, so Passport does not try to pick an installer for you. The PassportFlow-README.txt in that folder explains where to find the control panel (nowhere online has 200 control panels ready to download).\n\n" +
+                   "Before a reinstall, copy that whole folder to a USB stick. After Windows is up, run Pro → Restore from Passport and point it at the folder.";
             done = true;
         });
         // The page is rebuilt so the new Passport appears in the saved list, and then the summary
