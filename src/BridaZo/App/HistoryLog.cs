@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace BridaZo.App;
 
-/// <summary>Driver Passport log — one small JSON line per action, shown in the History page.</summary>
+/// <summary>The activity log — one small JSON line per action BridaZo takes, shown in the History page.</summary>
 public static class HistoryLog
 {
     /// <summary>
