@@ -262,7 +262,7 @@ public partial class MainWindow : Window
 
     private void AddOemRow(string title, string text, string button, Func<Task> action)
     {
-        var grid = new DockPanel { Margin = new Thickness(0, 0, 0, 12) };
+        var row = new DockPanel { Margin = new Thickness(0, 0, 0, 12) };
         var btn = new Button { Content = button, Style = (Style)FindResource("PrimaryButton"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(16, 0, 0, 0) };
         // This busy flag is only raised by InstallPackAsync. Browser-open actions never block
         // other rows. The button is disabled for the duration of its own action, whatever that
@@ -284,14 +284,14 @@ public partial class MainWindow : Window
             finally { btn.IsEnabled = true; }
         };
         DockPanel.SetDock(btn, Dock.Right);
-        grid.Children.Add(btn);
+        row.Children.Add(btn);
 
         var col = new StackPanel();
         col.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.Bold, Foreground = (Brush)FindResource("CyanBrush"), TextWrapping = TextWrapping.Wrap });
         col.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Foreground = (Brush)FindResource("SoftBrush"), FontSize = 12, Margin = new Thickness(0, 4, 0, 0) });
-        grid.Children.Add(col);
+        row.Children.Add(col);
 
-        OemRows.Children.Add(grid);
+        OemRows.Children.Add(row);
     }
 
     /// <summary>Returns true only when already running as administrator.</summary>

@@ -301,8 +301,8 @@ public partial class MainWindow
     private async Task FindOldAsync(StackPanel body)
     {
         body.Children.Clear();
-        var (psp, bar, step) = ProgressBlock("Looking for old drivers…");
-        body.Children.Add(Card(psp));
+        var (box, bar, step) = ProgressBlock("Looking for old drivers…");
+        body.Children.Add(Card(box));
         List<OldPackage> found;
         // The progress callback fires on the worker thread, so the bar and step label are updated
         // through Dispatcher.Invoke. The fraction p is scaled to a percent, so for example 0.42
