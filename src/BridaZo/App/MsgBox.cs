@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace BridaZo.App
 {
-    /// <summary>Обёртка над MessageBox с автоперевод загаловков и сообщений.</summary>
+    /// <summary>A wrapper around MessageBox that translates its captions and messages automatically.</summary>
     static class MsgBox
     {
         /// <summary>
