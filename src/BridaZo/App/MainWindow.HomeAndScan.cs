@@ -77,9 +77,6 @@ public partial class MainWindow : Window
         if (MsgBox.Show(this, hint, "BridaZo",
                 MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
 
-        // Copied before the await so the rollback acts on the record the user confirmed, even if
-        // _watch changes meanwhile.
-        var rec = _watch;
         WatchRollback.IsEnabled = false;
         // The button is disabled for the whole await so a second click cannot start a second
         // rollback.
