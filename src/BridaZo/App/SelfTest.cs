@@ -291,7 +291,7 @@ internal static class SelfTest
             r3.Overall == "CannotDetermine" && BridaZo.App.Tools.Safeguard.Evaluate(7, Array.Empty<string>(), (_, _) => null).Overall == "CannotDetermine");
         // A new target version needs no code change: it is simply found at runtime.
         var r4 = BridaZo.App.Tools.Safeguard.Evaluate(0, new[] { "GE26H1" },
-            (k, n) => n switch { "GStatus" => (object)0, _ => null });
+            (k, n) => n switch { "GStatus" => 0, _ => null });
         T("Safeguard: new GE targets are found without hard-coding, and the report says the data may be stale",
             r4.Targets[0].Target.Contains("26H1") && BridaZo.App.Tools.Safeguard.Stale.Contains("out of date"));
 

@@ -44,7 +44,7 @@ public static class Safeguard
     {
         var report = new SafeguardReport { Generated = DateTime.UtcNow.ToString("o"), Notice = Stale };
         // GStatus may be stored as a DWORD or as a string; anything else parses to null.
-        int? global = gwxStatus is int i ? i : int.TryParse(gwxStatus as string, out var gi) ? gi : (int?)null;
+        int? global = gwxStatus is int i ? i : int.TryParse(gwxStatus as string, out var gi) ? gi : null;
         // Status 0 means a hold and 2 means none; any other value or a missing value is unknown.
         report.Overall = global == 0 ? "Active" : global == 2 ? "NoneReported" : "CannotDetermine";
 
@@ -55,7 +55,7 @@ public static class Safeguard
             string Str(string at) => Convert.ToString(read(name, at)) ?? "";
             var gStatus = read(name, "GStatus");
             int? status = gStatus is int s ? s
-                        : int.TryParse(gStatus as string, out var si) ? si : (int?)null;
+                        : int.TryParse(gStatus as string, out var si) ? si : null;
             string blockId = Str("GatedBlockId");
             string reason = Str("GatedBlockReason");
             // Subkeys with no status, block ID or reason are left out so empty records add no
